@@ -676,7 +676,7 @@ namespace PeakClassMod
         {
             // Unpatching is wrapped so a failure there does not stop the callbacks object from
             // being destroyed.
-            try { harmony?.UnpatchSelf(); } catch { }
+            try { harmony?.UnpatchAll(harmony.Id); } catch { }
             if (_callbacksGO != null)
                 UnityEngine.Object.Destroy(_callbacksGO);
         }

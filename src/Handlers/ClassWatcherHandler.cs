@@ -35,14 +35,14 @@ namespace PeakClassMod.Handlers
             }
         }
 
-        public void CheckAndApplyClass(bool force)
+        public void CheckAndApplyClass(bool forceReapply)
         {
             if (_character == null || !_character.IsLocal) return;
 
             if (PeakClassMod.Utils.HatUtils.TryGetHatName(_character, out string foundHatName))
             {
                 string determinedClass = DetermineClassFromHat(foundHatName);
-                if (force || determinedClass != _activeClass)
+                if (forceReapply || determinedClass != _activeClass)
                 {
                     _activeClass = determinedClass;
                     ApplyClass(determinedClass);

@@ -13,7 +13,7 @@ namespace PeakClassMod.Handlers
     /// </summary>
     public class PeakClassModCallbacks : MonoBehaviourPunCallbacks
     {
-        public override void OnPlayerLeftRoom(Player otherPlayer)
+        public override void OnPlayerLeftRoom(Photon.Realtime.Player otherPlayer)
         {
             ClassModNetwork.ClearPlayerCache(otherPlayer.ActorNumber);
         }

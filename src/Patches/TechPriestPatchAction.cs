@@ -8,8 +8,6 @@
 using Peak.Afflictions;
 using UnityEngine;
 using HarmonyLib;
-using PeakClassMod.Components;
-using PeakClassMod.Models;
 using PeakClassMod.Utils;
 using Zorro.Core;
 

@@ -8,7 +8,6 @@
 using Peak.Afflictions;
 using UnityEngine;
 using HarmonyLib;
-using PeakClassMod.Models;
 using PeakClassMod.Utils;
 using Zorro.Core;
 

@@ -6,7 +6,6 @@ using Photon.Pun;
 using UnityEngine.Networking;
 using Photon.Realtime;
 using Zorro.Core;
-using PeakClassMod.Energy;
 using Animator = UnityEngine.Animator;
 using Debug = UnityEngine.Debug;
 using Input = UnityEngine.Input;
