@@ -328,8 +328,8 @@ public class CharacterMovement : MonoBehaviour
 
     private void Update()
     {
-        if (character.input.jumpWasPressed) TryToJump();
         EvaluateGroundChecks();
+        if (character.input.jumpWasPressed) TryToJump();
     }
 
     private void TryToJump()
@@ -348,13 +348,13 @@ public class CharacterMovement : MonoBehaviour
     {
         character.data.jumpsRemaining = Mathf.Max(0, character.data.jumpsRemaining - 1);
         character.UseStamina(jumpStaminaCost, false, true);
-        character.data.isGrounded = false;
         _verticalSpeed = jumpImpulse / 100f;
     }
 
     private void EvaluateGroundChecks()
     {
-        if (character.data.isGrounded) return;
+        if (character.data.isGrounded && _verticalSpeed <= 0f) return;
+        character.data.isGrounded = false;
         float lowGravity = character.refs.afflictions != null && character.refs.afflictions.afflictionList.Any(a => a is Affliction_LowGravity) ? 0.3f : 1f;
         _height += _verticalSpeed * Time.deltaTime;
         _verticalSpeed -= gravity * lowGravity * Time.deltaTime;
