@@ -128,7 +128,7 @@ namespace UnityEngine
                 if (go.destroyed || !go.activeInHierarchy || go.transform.parent != null || go.name != parts[0]) continue;
                 Transform t = go.transform;
                 for (int i = 1; i < parts.Length && t != null; i++) t = t.Find(parts[i]);
-                if (t != null) return t.gameObject;
+                if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
             }
             foreach (var go in Engine.objects.ToList())
                 if (!go.destroyed && go.activeInHierarchy && parts.Length == 1 && go.name == parts[0]) return go;
