@@ -103,7 +103,7 @@ namespace PeakClassMod.Tests
             try
             {
                 Character ch = SpawnLocal("Hat_Medic");
-                TextMeshProUGUI line() => GameObject.Find("GAME/GUIManager/Canvas_HUD/MedicHealUI").GetComponent<TextMeshProUGUI>();
+                TextMeshProUGUI line() => GameObject.Find("GAME/GUIManager/Canvas_HUD").transform.Find("MedicHealUI").GetComponent<TextMeshProUGUI>();
                 void pressH() { Input.Press(KeyCode.H); Engine.Step(); }
 
                 pressH();
