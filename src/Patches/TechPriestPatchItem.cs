@@ -39,10 +39,11 @@ namespace PeakClassMod.Patches
         /// <summary>
         /// Same rule as the Consume prefix, for the delayed path.
         /// </summary>
-        static bool Prefix(Item __instance)
+        static bool Prefix(Item __instance, ref System.Collections.IEnumerator __result)
         {
             if (__instance != null && TechPriestItemChecker.ShouldBlock(__instance))
             {
+                __result = new object[0].GetEnumerator();
                 return false; // Bloquear consumo con delay
             }
             return true;

@@ -309,6 +309,7 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
+            if (routine == null) throw new NullReferenceException("routine is null");
             var co = new Coroutine(this, routine);
             coroutines.Add(co);
             Engine.Advance(co);
