@@ -207,7 +207,7 @@ public class Item : MonoBehaviourPun
             ch.data.currentItem = null;
             ch.refs.items?.UnequipAll();
         }
-        Destroy(gameObject);
+        Destroy(gameObject, 0f);
     }
 
     public IEnumerator ConsumeDelayed()

@@ -122,9 +122,9 @@ public class CharacterCustomization : MonoBehaviour
 
     public void PulseStatus(Color color, float duration) { }
 
-    public void BecomeChicken() => isChicken = true;
+    public void BecomeChicken() => isChicken = isCannibalizable = true;
 
-    public void BecomeHuman() => isChicken = false;
+    public void BecomeHuman() => isChicken = isCannibalizable = false;
 }
 
 public class CharacterInteractible : MonoBehaviour

@@ -46,7 +46,8 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        public static void Destroy(Object obj, float t) => Destroy(obj);
+        /// <summary>Destroys the object at the end of the frame in which t seconds have passed.</summary>
+        public static void Destroy(Object obj, float t) => Engine.DestroyLater(obj, t);
 
         public static void DontDestroyOnLoad(Object target) { }
 
@@ -349,6 +350,7 @@ namespace UnityEngine
     public static class Engine
     {
         internal static readonly List<GameObject> objects = new List<GameObject>();
+        private static readonly List<(Object obj, float at)> _doomed = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
 
         public static void Step(float deltaTime = 0.02f)
@@ -373,6 +375,11 @@ namespace UnityEngine
                     if (Ready(co)) Advance(co);
                 }
             }
+            foreach (var doomed in _doomed.Where(d => Time.time >= d.at - 1e-5f).ToList())
+            {
+                _doomed.Remove(doomed);
+                Object.Destroy(doomed.obj);
+            }
             Input.EndFrame();
         }
 
@@ -394,8 +401,11 @@ namespace UnityEngine
         {
             foreach (var go in objects.ToList()) go.DestroyNow();
             objects.Clear();
+            _doomed.Clear();
             Input.Clear();
         }
+
+        internal static void DestroyLater(Object obj, float t) => _doomed.Add((obj, Time.time + t));
 
         private static bool Live(Behaviour b) => !b.destroyed && b.enabled && b.gameObject != null && b.gameObject.activeInHierarchy;
 
