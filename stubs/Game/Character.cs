@@ -20,10 +20,7 @@ public class CharacterData
     public float sinceGrounded;
     public float slippy;
     public bool isSprinting;
-    public bool isClimbing;
-    public bool isRopeClimbing;
-    public bool isVineClimbing;
-    public bool isClimbingAnything => isClimbing || isRopeClimbing || isVineClimbing;
+    public bool isClimbingAnything;
     public bool passedOut;
     public bool fullyPassedOut;
     public bool dead;
@@ -317,9 +314,6 @@ public class CharacterMovement : MonoBehaviour
 
     private float _height;
     private float _verticalSpeed;
-
-    /// <summary>The character's current run speed, for the host to read.</summary>
-    public float CurrentSpeed => movementModifier * (character.data.isSprinting ? sprintMultiplier : 1f);
 
     private void Start()
     {

@@ -82,7 +82,6 @@ public static class GameWorld
     /// </summary>
     public static Character SpawnCharacter(Photon.Realtime.Player owner, string hatName, Vector3 position, bool inAirport = false)
     {
-        PhotonNetwork.AddPlayer(owner);
         GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(owner).customizationData.currentHat = HatIndex(hatName);
 
         var playerObject = new GameObject("Player " + owner.NickName);

@@ -532,8 +532,6 @@ public class ItemActionBase : MonoBehaviour
     }
 }
 
-public class ItemAction : ItemActionBase { }
-
 public class Action_Consume : ItemActionBase
 {
     public override void RunAction()

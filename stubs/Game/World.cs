@@ -190,13 +190,11 @@ public class DayNightManager : MonoBehaviour
 public class RunManager : MonoBehaviour
 {
     public static RunManager Instance;
-    public bool runStarted;
 
     private void Awake() => Instance = this;
 
     public void StartRun()
     {
-        runStarted = true;
         foreach (var ch in Character.AllCharacters) ch.inAirport = false;
     }
 }

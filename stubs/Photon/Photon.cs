@@ -19,8 +19,6 @@ namespace Photon.Realtime
 
         public int ActorNumber { get; }
         public string NickName { get; set; }
-        public bool IsLocal => Photon.Pun.PhotonNetwork.LocalPlayer == this;
-        public bool IsMasterClient => Photon.Pun.PhotonNetwork.MasterClient == this;
 
         public override string ToString() => $"#{ActorNumber} '{NickName}'";
     }
@@ -50,7 +48,6 @@ namespace Photon.Pun
     {
         /// <summary>Prefabs that Instantiate and InstantiateRoomObject make, by name.</summary>
         public static readonly Dictionary<string, GameObject> PrefabPool = new Dictionary<string, GameObject>();
-        private static readonly List<Player> _players = new List<Player>();
 
         public static bool InRoom { get; set; }
         public static Player LocalPlayer { get; set; }
@@ -84,31 +81,21 @@ namespace Photon.Pun
 
         public static PhotonView GetPhotonView(int viewID) => PhotonView.Find(viewID);
 
-        /// <summary>The host's call: a player joins the room.</summary>
-        public static void AddPlayer(Player player)
-        {
-            if (!_players.Contains(player)) _players.Add(player);
-        }
-
         /// <summary>The host's call: a player leaves; every callbacks object hears it.</summary>
         public static void RemovePlayer(Player player)
         {
-            _players.Remove(player);
             foreach (var cb in UnityEngine.Object.FindObjectsByType<MonoBehaviourPunCallbacks>(FindObjectsSortMode.None))
                 cb.OnPlayerLeftRoom(player);
         }
 
-        /// <summary>The host's call: leaves the room and forgets every player.</summary>
+        /// <summary>The host's call: leaves the room and forgets the players and prefabs.</summary>
         public static void Reset()
         {
             InRoom = false;
             LocalPlayer = null;
             MasterClient = null;
-            _players.Clear();
             PrefabPool.Clear();
         }
-
-        public static Player[] PlayerList => _players.ToArray();
     }
 
     public class PhotonView : MonoBehaviour
@@ -133,8 +120,6 @@ namespace Photon.Pun
         private void OnDestroy() => _views.Remove(ViewID);
 
         public static PhotonView Find(int viewID) => _views.TryGetValue(viewID, out var v) && v != null ? v : null;
-
-        public static PhotonView Get(Component component) => component?.GetComponent<PhotonView>();
 
         public void RefreshRpcMonoBehaviourCache() { }
 

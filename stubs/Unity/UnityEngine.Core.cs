@@ -277,27 +277,11 @@ namespace UnityEngine
 
     public class YieldInstruction { }
 
-    public class CustomYieldInstruction : IEnumerator
-    {
-        public virtual bool keepWaiting => false;
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSecondsRealtime(float time) { seconds = time; }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public class AsyncOperation : YieldInstruction
     {
@@ -340,8 +324,6 @@ namespace UnityEngine
             yield return new WaitForSeconds(time);
             Engine.Call(this, methodName);
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     /// <summary>
@@ -403,7 +385,7 @@ namespace UnityEngine
             foreach (var go in objects.ToList()) go.DestroyNow();
             objects.Clear();
             _doomed.Clear();
-            Input.Clear();
+            Input.EndFrame();
         }
 
         internal static void DestroyLater(Object obj, float t) => _doomed.Add((obj, Time.time + t));
@@ -458,14 +440,11 @@ namespace UnityEngine
 
         internal static MethodInfo Find(Type type, string method)
         {
-            lock (_methods)
-            {
-                if (_methods.TryGetValue((type, method), out var found)) return found;
-                for (Type t = type; t != null && found == null; t = t.BaseType)
-                    found = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .FirstOrDefault(x => x.Name == method && x.GetParameters().Length == 0);
-                return _methods[(type, method)] = found;
-            }
+            if (_methods.TryGetValue((type, method), out var found)) return found;
+            for (Type t = type; t != null && found == null; t = t.BaseType)
+                found = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                    .FirstOrDefault(x => x.Name == method && x.GetParameters().Length == 0);
+            return _methods[(type, method)] = found;
         }
 
         private static bool Ready(Coroutine co)
@@ -501,7 +480,6 @@ namespace UnityEngine
                 if (!more) { co.stack.Pop(); continue; }
                 object y = top.Current;
                 if (y is WaitForSeconds w) { co.waiting = Time.time + w.seconds; return; }
-                if (y is WaitForSecondsRealtime wr) { co.waiting = Time.time + wr.seconds; return; }
                 if (y is Coroutine inner) { co.waiting = inner; return; }
                 if (y is AsyncOperation op) { co.waiting = op; return; }
                 if (y is IEnumerator nested) { co.stack.Push(nested); continue; }
@@ -560,7 +538,6 @@ namespace UnityEngine
         }
 
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => Children.Count;
 
         public Vector3 position
         {
@@ -590,8 +567,6 @@ namespace UnityEngine
             if (worldPositionStays) { position = pos; rotation = rot; }
         }
 
-        public Transform GetChild(int index) => Children[index];
-
         public Transform Find(string n)
         {
             string[] parts = n.Split('/');
@@ -602,13 +577,6 @@ namespace UnityEngine
                 if (t == null) return null;
             }
             return t;
-        }
-
-        public void SetAsLastSibling()
-        {
-            if (_parent == null) return;
-            _parent.Children.Remove(this);
-            _parent.Children.Add(this);
         }
 
         public Vector3 TransformPoint(Vector3 p)
@@ -672,20 +640,16 @@ namespace UnityEngine
         None, F, G, H, K, T, V, Y, F8
     }
 
-    /// <summary>Keys are pressed by the host with Press (down this frame) and Hold.</summary>
+    /// <summary>Keys are pressed by the host with Press: down for the next frame.</summary>
     public static class Input
     {
         private static readonly HashSet<KeyCode> _down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>();
 
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
-        public static bool GetKey(KeyCode key) => _held.Contains(key) || _down.Contains(key);
 
         public static void Press(KeyCode key) => _down.Add(key);
-        public static void Hold(KeyCode key, bool held) { if (held) _held.Add(key); else _held.Remove(key); }
 
         internal static void EndFrame() => _down.Clear();
-        internal static void Clear() { _down.Clear(); _held.Clear(); }
     }
 
     public static class Random

@@ -37,8 +37,6 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-
         public void Apply() { }
     }
 
@@ -93,14 +91,11 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
-        public int sortingOrder { get; set; }
     }
 
     public class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 
     public class Camera : Behaviour
@@ -149,7 +144,6 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         public void SetBool(string name, bool value) { }
-        public void SetTrigger(string name) { }
     }
 
     public static class Physics
