@@ -19,8 +19,6 @@ namespace PeakClassMod.Tests
             return GameWorld.SpawnCharacter(new Photon.Realtime.Player(actor), hat, position);
         }
 
-        protected static float Status(Character ch, S type) => ch.refs.afflictions.GetCurrentStatus(type);
-
         /// <summary>Puts the named item into a free slot and takes it in hand.</summary>
         protected static Item Hold(Character ch, string itemName, int cooked = 0)
         {
@@ -49,8 +47,6 @@ namespace PeakClassMod.Tests
             return UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Include, FindObjectsSortMode.None)
                 .Single(t => t.gameObject.name == objectName);
         }
-
-        protected static void PutOnHat(Character ch, string hat) => ch.refs.customization.SetCharacterHat(GameWorld.HatIndex(hat));
 
         protected static void Press(KeyCode key)
         {

@@ -62,10 +62,10 @@ namespace PeakClassMod.Tests
             Character ch = SpawnLocal("Hat_Beanie");
             ch.refs.afflictions.currentStatuses[(int)CharacterAfflictions.STATUSTYPE.Curse] = 0.05f;
 
-            ch.refs.customization.SetCharacterHat(GameWorld.HatIndex(hat));
+            PutOnHat(ch, hat);
             Assert.Equal(floor, Curse(ch), 4);
 
-            ch.refs.customization.SetCharacterHat(GameWorld.HatIndex("Hat_Beanie"));
+            PutOnHat(ch, "Hat_Beanie");
             Assert.Equal("None", PeakClassModPlugin.currentClass);
             Assert.Equal(0.05f, Curse(ch), 4);
         }
@@ -75,7 +75,7 @@ namespace PeakClassMod.Tests
         {
             Character ch = SpawnLocal("Hat_Medic");
 
-            ch.refs.customization.SetCharacterHat(GameWorld.HatIndex("Hat_Crab"));
+            PutOnHat(ch, "Hat_Crab");
 
             Assert.Equal("Tech-Priest", PeakClassModPlugin.currentClass);
             Assert.Equal("Hat_Crab", HatUtils.GetLastLocalHatName());
@@ -91,7 +91,7 @@ namespace PeakClassMod.Tests
             PhotonNetwork.InRoom = true;
             PhotonNetwork.MasterClient = PhotonNetwork.LocalPlayer;
             GameWorld.SpawnCharacter(other, "Hat_Beanie", Vector3.one);
-            ch.refs.customization.SetCharacterHat(GameWorld.HatIndex("Hat_Chef"));
+            PutOnHat(ch, "Hat_Chef");
             Assert.Equal("Cook", ClassModNetwork.GetPlayerClass(ch));
 
             PhotonNetwork.RemovePlayer(PhotonNetwork.LocalPlayer);
@@ -178,7 +178,7 @@ namespace PeakClassMod.Tests
             Engine.Step();
             Assert.False(card.activeSelf);
             ch.data.dead = false;
-            ch.refs.customization.SetCharacterHat(GameWorld.HatIndex("Hat_Beanie"));
+            PutOnHat(ch, "Hat_Beanie");
             Engine.Step();
             Assert.False(card.activeSelf);
             Assert.False(badge.activeSelf);

@@ -21,7 +21,7 @@ namespace PeakClassMod.Tests
 
         private static void SwitchHat(Character ch, string hat)
         {
-            ch.refs.customization.SetCharacterHat(GameWorld.HatIndex(hat));
+            PutOnHat(ch, hat);
             Engine.Run(0.6f);
         }
 
@@ -30,8 +30,6 @@ namespace PeakClassMod.Tests
             for (float t = 0f; t < seconds && !done(); t += 0.02f) Engine.Step();
             return done();
         }
-
-        private static float Status(Character ch, S type) => ch.refs.afflictions.GetCurrentStatus(type);
 
         [Theory]
         [InlineData("Hat_Beanie", 0.1f, 0.1f, 0.025f, 0f)]

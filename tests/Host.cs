@@ -33,6 +33,11 @@ namespace PeakClassMod.Tests
             return ch;
         }
 
+        protected static float Status(Character ch, CharacterAfflictions.STATUSTYPE type) => ch.refs.afflictions.GetCurrentStatus(type);
+
+        /// <summary>The character puts on the hat, as the game's hat change does.</summary>
+        protected static void PutOnHat(Character ch, string hat) => ch.refs.customization.SetCharacterHat(GameWorld.HatIndex(hat));
+
         public void Dispose()
         {
             Engine.Reset();
