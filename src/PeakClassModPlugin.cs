@@ -440,9 +440,13 @@ namespace PeakClassMod
                     if (prefab != null)
                     {
                         string itemPrefabName = prefab.gameObject.name;
-                        // The room object is spawned by the prefab's GameObject name at a random
-                        // rotation.
-                        PhotonNetwork.InstantiateRoomObject(itemPrefabName, dropPos, UnityEngine.Random.rotation);
+                        // Spawned by the prefab's GameObject name at a random rotation: as a room
+                        // object on the master client, which alone may create one, else as this
+                        // player's own object.
+                        if (PhotonNetwork.IsMasterClient)
+                            PhotonNetwork.InstantiateRoomObject(itemPrefabName, dropPos, UnityEngine.Random.rotation);
+                        else
+                            PhotonNetwork.Instantiate(itemPrefabName, dropPos, UnityEngine.Random.rotation);
                     }
                 }
                 catch { }

@@ -188,6 +188,13 @@ namespace PeakClassMod.Tests
             Character cook = SpawnLocal("Hat_Chef");
             Engine.Run(2f);
             Assert.Equal("portablestovetopitem", cook.player.itemSlots[0].GetPrefabName());
+            var campfire = new GameObject("Campfire");
+            campfire.AddComponent<Campfire>();
+            campfire.AddComponent<Collider>();
+            GameObject spawnedCampfire = UnityEngine.Object.Instantiate(campfire, new Vector3(0f, 0f, 2f), Quaternion.identity);
+            Engine.Step();
+            Assert.False(Hud("CookStovePromptUI").gameObject.activeSelf);
+            UnityEngine.Object.Destroy(spawnedCampfire);
             cook.player.AddItem(GameWorld.Prefab("Compass").itemID, null, out _);
             cook.player.AddItem(GameWorld.Prefab("Lantern").itemID, null, out _);
             GameObject stove = PhotonNetwork.Instantiate("PortableStoveTopPlaced", new Vector3(0f, 0f, 2f), Quaternion.identity);

@@ -159,7 +159,11 @@ namespace PeakClassMod.Tests
         [Fact]
         public void HudShowsBadgeWhilePlayingAndCardInPauseMenu()
         {
+            GameObject page = GUIManager.instance.pauseMenuMainPage;
+            GUIManager.instance.pauseMenuMainPage = null;
             Character ch = SpawnLocal("Hat_Medic");
+            GUIManager.instance.pauseMenuMainPage = page;
+            Engine.Step();
             ClassInfo medic = ClassInfoCatalog.GetById("Medic");
             GameObject badge = GameObject.Find("GAME/GUIManager/Canvas_HUD/ClassBadgeHUD");
             Assert.True(badge.activeSelf);

@@ -172,6 +172,11 @@ namespace PeakClassMod.Tests
             Press(ch, 1.1f);
             Assert.Equal(1, dart.shotsFired);
             Assert.Equal(0.05f, ch.refs.afflictions.GetCurrentStatus(Curse), 3);
+
+            PutOnHat(ch, "Hat_Beanie");
+            Engine.Step(0.02f);
+            for (int i = 0; i < 3; i++) Press(ch, 1.1f);
+            Assert.True(ch.player.itemSlots[0].IsEmpty());
         }
 
         [Theory]
@@ -292,6 +297,11 @@ namespace PeakClassMod.Tests
             Drop(2.5f);
             Assert.Equal(0.04f, aff.GetCurrentStatus(Curse), 3);
             Assert.Contains(ch.player.itemSlots[0].GetPrefabName(), Fungi);
+
+            PhotonNetwork.InRoom = true;
+            PhotonNetwork.MasterClient = new Photon.Realtime.Player(2);
+            Drop(2.5f);
+            Assert.Equal(2, Dropped().Length);
         }
     }
 }

@@ -61,6 +61,7 @@ namespace PeakClassMod.Tests
         [InlineData("Gizmo", "drink", true)]
         [InlineData("Chocolate", "", true)]
         [InlineData("Gizmo", "", false)]
+        [InlineData("Cannon", "", false)]
         [InlineData("FirstAidKit", "packaged", false)]
         [InlineData("Gizmo", "packaged+poison", false)]
         [InlineData("Gizmo", "packaged+berry", false)]

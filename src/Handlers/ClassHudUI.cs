@@ -75,10 +75,18 @@ namespace PeakClassMod.Handlers
             if (hasClass)
             {
                 // Creation is retried every frame while the reference is still null, because
-                // CreateBadgeUI returns early when it finds no parent.
-                if (_badgeRoot == null) CreateBadgeUI();
+                // CreateBadgeUI returns early when it finds no parent. A badge or card built after
+                // the class appeared is filled at once, since no switch will refresh it.
+                if (_badgeRoot == null)
+                {
+                    CreateBadgeUI();
+                    RefreshContent(info);
+                }
                 if (_pauseCardRoot == null && GUIManager.instance?.pauseMenuMainPage != null)
+                {
                     CreatePauseCardUI();
+                    RefreshContent(info);
+                }
 
                 // Refresh label on switch; also ensure the icon is populated.
                 if (!currentClassId.Equals(_lastDisplayedClass, StringComparison.OrdinalIgnoreCase))

@@ -496,7 +496,9 @@ namespace PeakClassMod.Handlers
             if (ch == null || ch.player == null) return 0;
             int count = 0;
 
-            if (ch.data != null && ch.data.currentItem != null)
+            // The held item is counted only when its slot is not one of those counted below.
+            ItemSlot heldSlot = ch.refs?.items != null && ch.refs.items.currentSelectedSlot.IsSome ? ch.player.GetItemSlot(ch.refs.items.currentSelectedSlot.Value) : null;
+            if (ch.data != null && ch.data.currentItem != null && (heldSlot == null || heldSlot == ch.player.tempFullSlot))
             {
                 if (ch.data.currentItem.itemID == itemID || ch.data.currentItem.name.IndexOf(itemName, StringComparison.OrdinalIgnoreCase) >= 0)
                 {

@@ -125,10 +125,9 @@ namespace PeakClassMod.Handlers
                 return true;
             }
 
-            // 2. Fallback check: Placed instances created by the backpack item placement 
-            //    typically spawn as "PortableStoveTopItem(Clone)" or similar.
+            // 2. Fallback check: placed instances whose name carries no stove word. The "(Clone)"
+            //    suffix alone proves nothing, since every campfire spawned at runtime carries it.
             if (goName.Contains("placed") || 
-                goName.Contains("clone") ||
                 goName.Contains("instance"))
             {
                 return true;

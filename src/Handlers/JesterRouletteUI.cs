@@ -320,9 +320,8 @@ namespace PeakClassMod.Handlers
                 Image rootBg = _rootCanvasGO.AddComponent<Image>();
                 rootBg.color = new Color(0.06f, 0.06f, 0.10f, 0.94f);
 
-                GameObject borderGO = new GameObject("Border");
-                borderGO.transform.SetParent(_rootCanvasGO.transform, false);
-                Outline borderOutline = borderGO.AddComponent<Outline>();
+                // The outline draws around the panel's own background image.
+                Outline borderOutline = _rootCanvasGO.AddComponent<Outline>();
                 borderOutline.effectColor = new Color(1f, 0.82f, 0.2f, 0.85f); // Gold rarity border
                 borderOutline.effectDistance = new Vector2(2f, 2f);
 
@@ -916,9 +915,8 @@ namespace PeakClassMod.Handlers
                 Image rootBg = _coinRootGO.AddComponent<Image>();
                 rootBg.color = new Color(0.06f, 0.06f, 0.10f, 0.94f);
 
-                GameObject borderGO = new GameObject("Border");
-                borderGO.transform.SetParent(_coinRootGO.transform, false);
-                Outline borderOutline = borderGO.AddComponent<Outline>();
+                // The outline draws around the panel's own background image.
+                Outline borderOutline = _coinRootGO.AddComponent<Outline>();
                 borderOutline.effectColor = new Color(1f, 0.82f, 0.2f, 0.85f);
                 borderOutline.effectDistance = new Vector2(2f, 2f);
 

@@ -438,9 +438,14 @@ namespace PeakClassMod.Handlers
 
             if (_effectAnchor != null)
             {
-                // Destroying the anchor also destroys the ring objects parented under it.
+                // Destroying the anchor also destroys the ring objects parented under it, but not
+                // the material they share.
+                if (_ringEquator != null) Destroy(_ringEquator.sharedMaterial);
                 Destroy(_effectAnchor);
             }
+
+            // The label sits on the HUD canvas, not under this object.
+            if (_timeTextComponent != null) Destroy(_timeTextComponent.gameObject);
         }
 
         /// <summary>

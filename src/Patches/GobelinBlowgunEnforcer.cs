@@ -1,11 +1,13 @@
 /*
  * Makes the blowgun endless for a Gobelin holder and enforces class food rules on the holder's own
  * use. On every item update, a blowgun held by a Gobelin has its usability forced on, its use
- * counters disabled and its consume actions unsubscribed. The same blowgun test drives the small
- * curse applied after each finished primary cast. The food blockers patch both the start-use
- * methods and the CanUse checks, so the action is refused and its prompt is hidden. Gobelin is
- * always tested before Tech-Priest, so a character matching both gets only the Gobelin rule.
+ * counters disabled and its consume actions unsubscribed; held by another class, it gets them
+ * back. The same blowgun test drives the small curse applied after each finished primary cast.
+ * The food blockers patch both the start-use methods and the CanUse checks, so the action is
+ * refused and its prompt is hidden. Gobelin is always tested before Tech-Priest, so a character
+ * matching both gets only the Gobelin rule.
  */
+using System.Linq;
 using HarmonyLib;
 using PeakClassMod.Utils;
 using UnityEngine;
@@ -61,13 +63,14 @@ namespace PeakClassMod.Patches
         {
             if (__instance == null) return;
 
-            // An item on the ground has no holder and is skipped, just like one held by another
-            // class.
+            // An item on the ground has no holder and is skipped. One held by another class is
+            // left alone too, unless a Gobelin held it before: then it gets its own uses back.
             if (IsBlowgun(__instance))
             {
                 // Verify if Gobelin owns this item. If not, DO NOT TOUCH! (protects Bone Wand, Blowpipe, etc.)
                 if (__instance.holderCharacter == null || !ClassCheckUtil.IsGobelin(__instance.holderCharacter))
                 {
+                    if (__instance.holderCharacter != null) RestoreUses(__instance);
                     return;
                 }
 
@@ -150,6 +153,41 @@ namespace PeakClassMod.Patches
                     }
                 }
                 catch { }
+            }
+        }
+
+        /// <summary>
+        /// Undoes the Postfix on a blowgun whose use actions it disabled, from the database's
+        /// prefab: uses, consume settings and usability come back, and the disabled actions run
+        /// again when a cast finishes. A blowgun with no disabled action is left as it is.
+        /// </summary>
+        private static void RestoreUses(Item item)
+        {
+            var reduceUses = item.GetComponents<Action_ReduceUses>();
+            var consumes = item.GetComponents<Action_Consume>();
+            if (reduceUses.All(c => c.enabled) && consumes.All(c => c.enabled)) return;
+            if (!ItemDatabase.TryGetItem(item.itemID, out Item prefab)) return;
+
+            item.totalUses = prefab.totalUses;
+            var t = Traverse.Create(item);
+            var p = Traverse.Create(prefab);
+            if (t.Field("overrideUsability").FieldExists())
+                t.Field("overrideUsability").SetValue(p.Field("overrideUsability").GetValue());
+            if (t.Field("destroyOnUse").FieldExists())
+                t.Field("destroyOnUse").SetValue(p.Field("destroyOnUse").GetValue());
+            var prefabReduceUses = prefab.GetComponents<Action_ReduceUses>();
+            for (int i = 0; i < reduceUses.Length; i++)
+            {
+                if (reduceUses[i].enabled) continue;
+                reduceUses[i].enabled = true;
+                if (i < prefabReduceUses.Length) reduceUses[i].consumeOnFullyUsed = prefabReduceUses[i].consumeOnFullyUsed;
+                item.OnPrimaryFinishedCast += reduceUses[i].RunAction;
+            }
+            foreach (var comp in consumes)
+            {
+                if (comp.enabled) continue;
+                comp.enabled = true;
+                item.OnPrimaryFinishedCast += comp.RunAction;
             }
         }
 

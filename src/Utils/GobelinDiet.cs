@@ -2,7 +2,8 @@
  * Sorts game items into natural food, medical supplies, food in general and packaged food, using
  * item names, display names, tag bits and attached action components. IsPackagedFood builds on the
  * other three: it rules out medical items first, then natural ones, and only then tests for food.
- * Name checks are lowercase substring tests, so one short keyword can match many item names.
+ * Name checks are lowercase substring tests, so one keyword can match many item names; a packaged
+ * keyword of three letters or fewer must stand as a word of its own.
  */
 using System;
 using System.Collections.Generic;
@@ -188,7 +189,28 @@ public static class GobelinDiet
         string uiName = (item.UIData?.itemName ?? "").ToLowerInvariant();
         foreach (string keyword in PackagedKeywords)
         {
-            if (text.Contains(keyword) || uiName.Contains(keyword))
+            if (HasKeyword(text, keyword) || HasKeyword(uiName, keyword))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// A substring test, except that a keyword of three letters or fewer must stand as a word of
+    /// its own, so "can" matches "tin can" but not "cannon" or "scanner".
+    /// </summary>
+    internal static bool HasKeyword(string text, string keyword)
+    {
+        if (keyword.Length > 3)
+        {
+            return text.Contains(keyword);
+        }
+        for (int i = text.IndexOf(keyword, StringComparison.Ordinal); i >= 0; i = text.IndexOf(keyword, i + 1, StringComparison.Ordinal))
+        {
+            int end = i + keyword.Length;
+            if ((i == 0 || !char.IsLetter(text[i - 1])) && (end == text.Length || !char.IsLetter(text[end])))
             {
                 return true;
             }

@@ -40,10 +40,12 @@ namespace PeakClassMod.Utils
                 string norm = Normalize(raw);
 
                 // Each item is stored under its raw, cleaned and normalized names. When names
-                // collide, the first item seen keeps the key.
+                // collide, the first item seen keeps the key, except that an item without the
+                // clone suffix takes the cleaned and normalized keys from a spawned copy.
+                bool isCopy = raw.Contains("(Clone)");
                 if (!_byName.ContainsKey(raw)) _byName[raw] = it;
-                if (!_byName.ContainsKey(cleaned)) _byName[cleaned] = it;
-                if (!_byName.ContainsKey(norm)) _byName[norm] = it;
+                if (!_byName.ContainsKey(cleaned) || !isCopy && _byName[cleaned].name.Contains("(Clone)")) _byName[cleaned] = it;
+                if (!_byName.ContainsKey(norm) || !isCopy && _byName[norm].name.Contains("(Clone)")) _byName[norm] = it;
             }
             _lastRefreshTime = Time.time;
         }

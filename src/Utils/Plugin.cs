@@ -532,7 +532,7 @@ namespace PeakClassMod.Utils
         IEnumerator LoadCoroutine(string path, Action<Texture2D> callback)
         {
             string url = "file://" + path;
-            UnityWebRequest request = UnityWebRequestTexture.GetTexture(url);
+            using UnityWebRequest request = UnityWebRequestTexture.GetTexture(url);
             yield return request.SendWebRequest();
             if (request.result != UnityWebRequest.Result.Success)
             {

@@ -254,25 +254,26 @@ namespace PeakClassMod.Utils
             // 8. Unconditional keyword catch-alls (match all drinks, healing, food, stamina boosts)
             foreach (var k in DrinkAndWaterKeywords)
             {
-                // These keyword lists again read only the object name and display name. The order
+                // These keyword lists again read only the object name and display name, where a
+                // keyword of three letters or fewer must stand as a word of its own. The order
                 // of the four loops does not change the outcome, since every hit returns true; a
                 // keyword held by two lists, such as candy, simply stops at the first.
-                if (goName.Contains(k) || prompt.Contains(k)) return true;
+                if (GobelinDiet.HasKeyword(goName, k) || GobelinDiet.HasKeyword(prompt, k)) return true;
             }
 
             foreach (var k in FoodKeywords)
             {
-                if (goName.Contains(k) || prompt.Contains(k)) return true;
+                if (GobelinDiet.HasKeyword(goName, k) || GobelinDiet.HasKeyword(prompt, k)) return true;
             }
 
             foreach (var k in HealingKeywords)
             {
-                if (goName.Contains(k) || prompt.Contains(k)) return true;
+                if (GobelinDiet.HasKeyword(goName, k) || GobelinDiet.HasKeyword(prompt, k)) return true;
             }
 
             foreach (var k in StaminaKeywords)
             {
-                if (goName.Contains(k) || prompt.Contains(k)) return true;
+                if (GobelinDiet.HasKeyword(goName, k) || GobelinDiet.HasKeyword(prompt, k)) return true;
             }
 
             // GobelinDiet's three food tests come after the keyword lists, so an item whose names

@@ -59,8 +59,14 @@ namespace Photon.Pun
             return Spawn(prefabName, position, rotation, LocalPlayer);
         }
 
+        /// <summary>Only the master client may create a room object; any other client gets null.</summary>
         public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
         {
+            if (!IsMasterClient)
+            {
+                Debug.LogError("PhotonNetwork: only the master client may instantiate a room object");
+                return null;
+            }
             return Spawn(prefabName, position, rotation, null);
         }
 

@@ -108,6 +108,7 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public Material material { get; set; }
+        public Material sharedMaterial { get => material; set => material = value; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
         public bool enabled { get; set; } = true;
@@ -178,7 +179,7 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
@@ -209,6 +210,9 @@ namespace UnityEngine.Networking
             }
             return new UnityWebRequestAsyncOperation();
         }
+
+        /// <summary>Nothing native to release here; the texture already handed out stays valid.</summary>
+        public void Dispose() { }
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation { }
