@@ -55,6 +55,7 @@ namespace PeakClassMod.Tests
         public void JesterCoinGivesStaminaOnHeadsOrAPenaltyOnTailsThenCoolsDown(int seed, KeyCode key, JesterCoinOutcome outcome)
         {
             Character jester = SpawnLocal("Hat_Jester", inAirport: true);
+            Engine.Run(20f); // the first coin is ready 20 s into the game
             jester.data.currentStamina = 0.5f;
             Random.InitState(seed);
             Press(key);
