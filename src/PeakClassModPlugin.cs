@@ -719,7 +719,8 @@ namespace PeakClassMod
             {
                 items.Add("ChainShooter"); items.Add("ChainShooter");
             }
-            else if (hatName.IndexOf("Ninja", StringComparison.OrdinalIgnoreCase) >= 0)
+            else if (hatName.IndexOf("Ninja", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    hatName.IndexOf("Headband", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 items.Add("RopeSpool"); items.Add("RopeSpool");
             }
@@ -728,6 +729,7 @@ namespace PeakClassMod
                 items.Add("BalloonBunch");
             }
             else if (hatName.IndexOf("Midsummer", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    hatName.IndexOf("FlowerCrown", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     hatName.IndexOf("Gobelin", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 items.Add("HealingDart Variant"); items.Add("MagicBean");

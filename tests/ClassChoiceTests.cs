@@ -98,10 +98,13 @@ namespace PeakClassMod.Tests
             Assert.Equal("None", ClassModNetwork.GetPlayerClass(ch));
         }
 
-        [Fact]
-        public void StartItemsAreGivenOnceAfterTheRunStarts()
+        [Theory]
+        [InlineData("Hat_Medic", "FirstAidKit", "Cure-All")]
+        [InlineData("Hat_FlowerCrown", "HealingDart Variant", "MagicBean")]
+        [InlineData("Hat_Headband", "RopeSpool", "RopeSpool")]
+        public void StartItemsAreGivenOnceAfterTheRunStarts(string hat, string first, string second)
         {
-            Character ch = GameWorld.SpawnCharacter(PhotonNetwork.LocalPlayer, "Hat_Medic", Vector3.zero, inAirport: true);
+            Character ch = GameWorld.SpawnCharacter(PhotonNetwork.LocalPlayer, hat, Vector3.zero, inAirport: true);
             Engine.Run(3f);
             Assert.All(ch.player.itemSlots, s => Assert.True(s.IsEmpty()));
 
@@ -110,7 +113,7 @@ namespace PeakClassMod.Tests
             RunManager.Instance.StartRun();
             Engine.Run(3f);
 
-            Assert.Equal(new[] { "FirstAidKit", "Cure-All", "" }, Slots(ch));
+            Assert.Equal(new[] { first, second, "" }, Slots(ch));
         }
 
         [Fact]

@@ -175,7 +175,9 @@ namespace PeakClassMod.Tests
 
             PutOnHat(ch, "Hat_Beanie");
             Engine.Step(0.02f);
-            for (int i = 0; i < 3; i++) Press(ch, 1.1f);
+            for (int i = 0; i < 2; i++) Press(ch, 1.1f);
+            Assert.False(ch.player.itemSlots[0].IsEmpty());
+            Press(ch, 1.1f);
             Assert.True(ch.player.itemSlots[0].IsEmpty());
         }
 

@@ -92,6 +92,10 @@ namespace PeakClassMod.Handlers
         /// cards list holds the previous roll's cards until the next roll destroys them.
         /// </summary>
         private Coroutine _coinCoroutine;
+        // The routines behind those handles. A stopped routine skips its finally block, so
+        // CancelAnimations disposes it, which runs that block.
+        private IEnumerator _rollRoutine;
+        private IEnumerator _coinRoutine;
 
         // Cached Audio Assets
         private static SFX_Instance _cachedTickSFX;
@@ -145,16 +149,16 @@ namespace PeakClassMod.Handlers
         }
 
         /// <summary>
-        /// Stops any running roll/coin-flip coroutines and forces both canvases
-        /// back to an idle, visually invisible state.
+        /// Stops any running roll/coin-flip coroutines, still reporting a result not yet reported,
+        /// and forces both canvases back to an idle, visually invisible state.
         /// </summary>
         public void CancelAnimations()
         {
             // The built panels and any spawned cards stay in place, so a later StartRoll or
             // StartCoinFlip reuses them. The null checks on the canvas groups let this run before
             // either panel was ever built.
-            if (_rollCoroutine != null) { StopCoroutine(_rollCoroutine); _rollCoroutine = null; }
-            if (_coinCoroutine != null) { StopCoroutine(_coinCoroutine); _coinCoroutine = null; }
+            if (_rollCoroutine != null) { StopCoroutine(_rollCoroutine); _rollCoroutine = null; (_rollRoutine as IDisposable)?.Dispose(); }
+            if (_coinCoroutine != null) { StopCoroutine(_coinCoroutine); _coinCoroutine = null; (_coinRoutine as IDisposable)?.Dispose(); }
             IsRolling = false;
             IsCoinFlipping = false;
             if (_canvasGroup      != null) _canvasGroup.alpha      = 0f;
@@ -221,7 +225,7 @@ namespace PeakClassMod.Handlers
                 // Any leftover routine whose handle is still set is stopped before the new one
                 // replaces the handle.
                 if (_rollCoroutine != null) StopCoroutine(_rollCoroutine);
-                _rollCoroutine = StartCoroutine(RollRoutine(pool, winningCard, onComplete));
+                _rollCoroutine = StartCoroutine(_rollRoutine = RollRoutine(pool, winningCard, onComplete));
             }
             else
             {
@@ -834,7 +838,7 @@ namespace PeakClassMod.Handlers
             if (_coinRootGO != null)
             {
                 if (_coinCoroutine != null) StopCoroutine(_coinCoroutine);
-                _coinCoroutine = StartCoroutine(CoinFlipRoutine(onComplete));
+                _coinCoroutine = StartCoroutine(_coinRoutine = CoinFlipRoutine(onComplete));
             }
             else
             {

@@ -158,8 +158,8 @@ namespace PeakClassMod.Patches
 
         /// <summary>
         /// Undoes the Postfix on a blowgun whose use actions it disabled, from the database's
-        /// prefab: uses, consume settings and usability come back, and the disabled actions run
-        /// again when a cast finishes. A blowgun with no disabled action is left as it is.
+        /// prefab: uses, consume settings and usability come back, and each disabled action runs
+        /// once again when a cast finishes. A blowgun with no disabled action is left as it is.
         /// </summary>
         private static void RestoreUses(Item item)
         {
@@ -181,12 +181,14 @@ namespace PeakClassMod.Patches
                 if (reduceUses[i].enabled) continue;
                 reduceUses[i].enabled = true;
                 if (i < prefabReduceUses.Length) reduceUses[i].consumeOnFullyUsed = prefabReduceUses[i].consumeOnFullyUsed;
+                item.OnPrimaryFinishedCast -= reduceUses[i].RunAction;
                 item.OnPrimaryFinishedCast += reduceUses[i].RunAction;
             }
             foreach (var comp in consumes)
             {
                 if (comp.enabled) continue;
                 comp.enabled = true;
+                item.OnPrimaryFinishedCast -= comp.RunAction;
                 item.OnPrimaryFinishedCast += comp.RunAction;
             }
         }
