@@ -67,7 +67,7 @@ namespace PeakClassMod
         public const float MUSHROOM_STAMINA_COOLDOWN = 10f;
         public const float MUSHROOM_CURSE_AMOUNT = 0.02f;
 
-        // ── Werkstroom / items ───────────────────────────────────────────────
+        // ── Items ────────────────────────────────────────────────────────────
         public const float ITEM_REQUEST_DELAY = 0.3f;
         public const float ITEM_GIVE_COOLDOWN = 2f;
         public const float ITEM_CACHE_DURATION = 300f;
@@ -76,7 +76,7 @@ namespace PeakClassMod
         // ── Tech Priest ──────────────────────────────────────────────────────
         public const float TECH_PRIEST_HUNGER_MULT = 1.5f;
 
-        // ── Del 2 (Wolf, Cook, Jester) ──────────────────────────────────────
+        // ── Wolf, Cook, Jester ───────────────────────────────────────────────
         public const float WOLF_CLIMB_SPEED_MULT = 1.3f;
         /// <summary>
         /// WolfHandler multiplies the base sprint multiplier by this at night, so a base of 2

@@ -38,7 +38,7 @@ namespace PeakClassMod.Handlers
 
         private const float HEAL_COOLDOWN = 2f;
 
-        // Extracted HUD instances
+        // HUD instances
         private TextMeshProUGUI _medicUIText;
         private GameObject _uiContainer;
 

@@ -47,7 +47,7 @@ namespace PeakClassMod.Handlers
         private float _noTickTimer = 0f;
         private float _lastWeightRefreshTime = 0f;
 
-        // Extracted HUD instances
+        // HUD instances
         private GameObject _uiContainer;
         private TextMeshProUGUI _plagueUIText;
 

@@ -12,7 +12,7 @@ using UnityEngine;
 namespace PeakClassMod.Patches
 {
     // =========================================================================
-    // 1. Helper: shared functions
+    // Helper: shared functions
     // =========================================================================
     public static class RogueJumpHelper
     {
@@ -81,7 +81,7 @@ namespace PeakClassMod.Patches
         }
     }
 
-    // Patch 1: Rogue gets 99 extra jumps while stamina remains, 0 otherwise.
+    // Rogue gets 99 extra jumps while stamina remains, 0 otherwise.
     [HarmonyPatch(typeof(CharacterAfflictions), "UpdateExtraJumps")]
     public static class RogueUpdateExtraJumpsPatch
     {
@@ -171,7 +171,7 @@ namespace PeakClassMod.Patches
         }
     }
 
-    // Patch 3: Update movement — keep extraJumps in sync with stamina every frame
+    // Update movement — keep extraJumps in sync with stamina every frame
     [HarmonyPatch(typeof(CharacterMovement), "Update")]
     public static class RogueUpdateMovementPatch
     {
@@ -201,7 +201,7 @@ namespace PeakClassMod.Patches
         }
     }
 
-    // Patch 4: Ground check — same sync after ground evaluation
+    // Ground check — same sync after ground evaluation
     [HarmonyPatch(typeof(CharacterMovement), "EvaluateGroundChecks")]
     public static class RogueGroundCheckPatch
     {

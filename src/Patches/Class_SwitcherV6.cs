@@ -11,7 +11,7 @@ using PeakClassMod.Utils;
 namespace PeakClassMod.Patches
 {
     /// <summary>
-    /// Patch 1: CharacterCustomization.SetCharacterHat
+    /// CharacterCustomization.SetCharacterHat
     /// จับตอนเครื่องเราเปลี่ยนหมวก — บันทึกชื่อ แล้วให้ WatcherHandler ตรวจ class ใหม่
     /// </summary>
     [HarmonyPatch(typeof(CharacterCustomization), nameof(CharacterCustomization.SetCharacterHat))]
@@ -41,7 +41,7 @@ namespace PeakClassMod.Patches
     }
 
     /// <summary>
-    /// Patch 2: Player.SyncInventoryRPC — refresh item bar for own player
+    /// Player.SyncInventoryRPC — refresh item bar for own player
     /// </summary>
     [HarmonyPatch(typeof(Player), nameof(Player.SyncInventoryRPC))]
     public static class Player_SyncInventoryRPC_Patch

@@ -14,7 +14,7 @@ using Zorro.Core;
 namespace PeakClassMod.Patches
 {
     // ============================================================
-    // ==================== PATCHES DE ITEM ACTIONS MEJORADOS =====
+    // ==================== PATCHES DE ITEM ACTIONS ===============
     // ============================================================
 
     [HarmonyPatch(typeof(Action_Consume), "RunAction")]

@@ -14,7 +14,7 @@ using Zorro.Core;
 namespace PeakClassMod.Patches
 {
     // ============================================================
-    // ==================== PATCHES DE ÍTEMS MEJORADOS ============
+    // ==================== PATCHES DE ÍTEMS ======================
     // ============================================================
 
     [HarmonyPatch(typeof(Item), "Consume")]
