@@ -296,10 +296,10 @@ namespace PeakClassMod.Handlers
                 headerRt.sizeDelta = new Vector2(0f, 92f);
 
                 // Icon inside header
-                var chipGo = new GameObject("PauseHatIcon");
-                chipGo.transform.SetParent(headerImg.transform, false);
-                _pauseIcon = chipGo.AddComponent<RawImage>();
-                var iconRt = chipGo.GetComponent<RectTransform>();
+                var iconGo = new GameObject("PauseHatIcon");
+                iconGo.transform.SetParent(headerImg.transform, false);
+                _pauseIcon = iconGo.AddComponent<RawImage>();
+                var iconRt = iconGo.GetComponent<RectTransform>();
                 iconRt.anchorMin = new Vector2(0f, 0.5f);
                 iconRt.anchorMax = new Vector2(0f, 0.5f);
                 iconRt.pivot = new Vector2(0f, 0.5f);

@@ -261,14 +261,14 @@ namespace PeakClassMod.Handlers
                         }
                     }
 
-                    bool success = targetPlayer.AddItem((ushort)itemID, null, out ItemSlot slot2);
-                    if (success && slot2 != null && targetCharacter != null)
+                    bool success = targetPlayer.AddItem((ushort)itemID, null, out ItemSlot addedSlot);
+                    if (success && addedSlot != null && targetCharacter != null)
                     {
                         if (targetCharacter.refs?.view != null)
                         {
                             if (targetPlayer.photonView?.Owner != null)
                             {
-                                targetCharacter.refs.view.RPC("OnPickupAccepted", targetPlayer.photonView.Owner, new object[] { slot2.itemSlotID });
+                                targetCharacter.refs.view.RPC("OnPickupAccepted", targetPlayer.photonView.Owner, new object[] { addedSlot.itemSlotID });
                             }
                         }
                     }
@@ -310,7 +310,7 @@ namespace PeakClassMod.Handlers
                 Campfire[] all = UnityEngine.Object.FindObjectsByType<Campfire>(FindObjectsSortMode.None);
                 foreach (Campfire cf in all)
                 {
-                    if (cf != null && CookHandler.IsPlacedStoveStatic(cf) && Vector3.Distance(cf.transform.position, pos) < 2.5f)
+                    if (cf != null && CookHandler.IsPlacedStove(cf) && Vector3.Distance(cf.transform.position, pos) < 2.5f)
                     {
                         UnityEngine.Object.Destroy(cf.gameObject);
                     }

@@ -105,7 +105,7 @@ namespace PeakClassMod.Handlers
         /// <summary>
         /// Checks if a Campfire instance belongs to a Portable Stove Top (placed in the world).
         /// </summary>
-        public static bool IsPlacedStoveStatic(Campfire campfire)
+        public static bool IsPlacedStove(Campfire campfire)
         {
             // Null input is never a stove.
             if (campfire == null) return false;
@@ -148,7 +148,7 @@ namespace PeakClassMod.Handlers
             if (cam == null) return null;
 
             Campfire bestStove = null;
-            float bestDist = float.MaxValue;
+            float bestScore = float.MaxValue;
 
             // One stove can have several colliders in the sphere; they all resolve to the same
             // Campfire with the same score, and the strict comparison below keeps the first, so
@@ -159,7 +159,7 @@ namespace PeakClassMod.Handlers
                 // Searching parents lets a hit on a child collider resolve to the stove's
                 // Campfire.
                 var cf = hit.GetComponentInParent<Campfire>();
-                if (cf == null || !IsPlacedStoveStatic(cf)) continue;
+                if (cf == null || !IsPlacedStove(cf)) continue;
 
                 // The aim point sits a quarter metre above the stove's origin, and both the angle
                 // and the sight line use it.
@@ -180,10 +180,9 @@ namespace PeakClassMod.Handlers
                         // m away dead ahead scores 2.5 and wins; at the 50° limit the factor
                         // reaches 3.5.
                         float score = distToTarget * (1.0f + angle * 0.05f);
-                        // bestDist holds this weighted score, not a raw distance.
-                        if (score < bestDist)
+                        if (score < bestScore)
                         {
-                            bestDist = score;
+                            bestScore = score;
                             bestStove = cf;
                         }
                     }

@@ -65,7 +65,7 @@ namespace PeakClassMod.Handlers
 
                     // The charge time is the item's primary use time, or 0.8 s when that is zero
                     // or negative.
-                    float cooldown = mainItem.usingTimePrimary > 0f ? mainItem.usingTimePrimary : 0.8f;
+                    float chargeTime = mainItem.usingTimePrimary > 0f ? mainItem.usingTimePrimary : 0.8f;
                     var iuf = mainItem.GetComponent<ItemUseFeedback>();
                     // The animator bool comes from ItemUseFeedback, with PlayerEat as the default.
                     string animName = iuf != null && !string.IsNullOrEmpty(iuf.useAnimation) ? iuf.useAnimation : "PlayerEat";
@@ -89,14 +89,14 @@ namespace PeakClassMod.Handlers
                         _chargeTimer += Time.deltaTime;
                         // Example: with a 0.8 s charge time and 0.2 s held, progress is 0.25;
                         // Clamp01 caps it at 1 on the frame the timer passes the charge time.
-                        float rawProgress = Mathf.Clamp01(_chargeTimer / cooldown);
+                        float rawProgress = Mathf.Clamp01(_chargeTimer / chargeTime);
 
                         // Visual charge bar on the Blowgun
                         Traverse.Create(mainItem).Field("overrideProgress").SetValue(rawProgress);
                         Traverse.Create(mainItem).Field("overrideForceProgress").SetValue(true);
 
                         // 3. Release trigger when charged enough
-                        if (_chargeTimer >= cooldown)
+                        if (_chargeTimer >= chargeTime)
                         {
                             _isCharging = false;
                             _chargeTimer = 0f;

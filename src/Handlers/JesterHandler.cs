@@ -356,11 +356,11 @@ public class JesterHandler : MonoBehaviour
                     if (winningCard.isHazard)
                     {
                         // Apply Hazard Punishment
-                        float hazardDuration = winningCard.hazardStatus == CharacterAfflictions.STATUSTYPE.Curse ? 0.20f : 0.30f;
-                        // hazardDuration is passed as the status amount: 0.20 for Curse and 0.30
+                        float hazardAmount = winningCard.hazardStatus == CharacterAfflictions.STATUSTYPE.Curse ? 0.20f : 0.30f;
+                        // hazardAmount is the status amount: 0.20 for Curse and 0.30
                         // for Burning, Freezing or Poison. The bet item is already gone, so a
                         // hazard returns nothing.
-                        AfflictionHelper.AddStatus(_character, winningCard.hazardStatus, hazardDuration, false, true, true, true, false);
+                        AfflictionHelper.AddStatus(_character, winningCard.hazardStatus, hazardAmount, false, true, true, true, false);
                         if (_character.refs?.customization != null)
                             _character.refs.customization.PulseStatus(winningCard.hazardColor, 2.0f);
 
@@ -379,9 +379,9 @@ public class JesterHandler : MonoBehaviour
 
                         // The captured slot is offered only if it is inside itemSlots and still
                         // empty at completion; otherwise null is passed instead of a slot number.
-                        bool hasSlotType = _character.player.itemSlots != null && targetSlot < _character.player.itemSlots.Length;
-                        ItemSlot targetSlotInstance = hasSlotType ? _character.player.GetItemSlot(targetSlot) : null;
-                        byte? verifiedSlot = (hasSlotType && targetSlotInstance != null && targetSlotInstance.IsEmpty()) ? (byte?)targetSlot : null;
+                        bool slotInRange = _character.player.itemSlots != null && targetSlot < _character.player.itemSlots.Length;
+                        ItemSlot targetSlotInstance = slotInRange ? _character.player.GetItemSlot(targetSlot) : null;
+                        byte? verifiedSlot = (slotInRange && targetSlotInstance != null && targetSlotInstance.IsEmpty()) ? (byte?)targetSlot : null;
 
                         ClassModNetwork.GiveItemNetworkSafe(_character, wonItemId, verifiedSlot);
                         if (_character.refs?.customization != null)
@@ -717,16 +717,16 @@ public class JesterHandler : MonoBehaviour
 
         // The handler flag and the UI's own state both count, so the rolling or flipping text
         // stays up while either one is active.
-        bool isSpinning1 = _isRolling || (_rouletteUI != null && _rouletteUI.IsRolling);
-        bool isFlipping1 = _isFlippingCoin || (_rouletteUI != null && _rouletteUI.IsCoinFlipping);
+        bool isSpinning = _isRolling || (_rouletteUI != null && _rouletteUI.IsRolling);
+        bool isFlipping = _isFlippingCoin || (_rouletteUI != null && _rouletteUI.IsCoinFlipping);
 
-        if (isSpinning1)
+        if (isSpinning)
         {
             _hudPromptText.text = "<color=#FFD700>★ <b>WHEEL ROLLING...</b> ★</color>";
             return;
         }
 
-        if (isFlipping1)
+        if (isFlipping)
         {
             _hudPromptText.text = "<color=#FFD700>🪙 <b>COIN FLIPPING...</b> 🪙</color>";
             return;

@@ -1058,7 +1058,7 @@ namespace PeakClassMod.Handlers
         private IEnumerator CoinFlipRoutine(Action<JesterCoinOutcome> onComplete)
         {
             IsCoinFlipping = true;
-            bool _caCompleted = false; // SEGURIDAD: onComplete se invoca si o si al final del coroutine
+            bool resultReported = false; // SEGURIDAD: onComplete se invoca si o si al final del coroutine
             // Rolled before the try, so the finally block can report the same outcome if the
             // routine ends early.
             JesterCoinOutcome outcome = RollRandomCoinOutcome();
@@ -1085,11 +1085,11 @@ namespace PeakClassMod.Handlers
                 }
 
                 // y-scale simulation: cos() goes from 1 → 0 → -1 → 0 → 1...
-                int fullFlips = 16 + (isHeads ? 0 : 1); // 16 half-turns (Heads ends face-up, Tails flips over once more)
+                int halfTurns = 16 + (isHeads ? 0 : 1); // 16 half-turns (Heads ends face-up, Tails flips over once more)
                 // The coin's apparent height follows cos of this angle. Heads uses 16 half-turns
                 // (16π) and ends at cos = 1 on the heads side; tails uses 17 (17π) and ends at cos
                 // = -1 on the tails side.
-                float totalAngle = fullFlips * Mathf.PI;
+                float totalAngle = halfTurns * Mathf.PI;
                 float duration = 2.6f;
                 float elapsed = 0f;
                 float prevY = 1f;
@@ -1176,7 +1176,7 @@ namespace PeakClassMod.Handlers
                 // The pulse runs in its own coroutine alongside the hold below.
                 if (_coinRect != null) StartCoroutine(PulseCoinObject(_coinRect.gameObject, isHeads));
 
-                _caCompleted = true; // éxito total — el finally posterior NO debe re-invocar
+                resultReported = true; // éxito total — el finally posterior NO debe re-invocar
                 // The outcome is reported as soon as it is on screen, before the 1.8 s hold and
                 // the fade-out. Exceptions from the callback are caught and logged, so they cannot
                 // abort the fade.
@@ -1195,7 +1195,7 @@ namespace PeakClassMod.Handlers
             finally
             {
                 // Always reset the state, and invoke onComplete if the happy path did not.
-                if (!_caCompleted) {
+                if (!resultReported) {
                     // Reached only when the routine ends before the normal report, for example
                     // when an exception is thrown earlier in the try. The caller still receives
                     // the pre-rolled outcome exactly once.
@@ -1218,7 +1218,7 @@ namespace PeakClassMod.Handlers
         private IEnumerator RollRoutine(List<Item> pool, RouletteCardData winningCard, Action<RouletteCardData> onComplete)
         {
             IsRolling = true;
-            bool _rrCompleted = false; // SEGURIDAD: onComplete se invoca si o si al final del coroutine
+            bool resultReported = false; // SEGURIDAD: onComplete se invoca si o si al final del coroutine
             try
             {
                 if (_titleText != null) _titleText.text = "<color=#FFCC00>★ JESTER'S WHEEL OF FORTUNE ★</color>";
@@ -1348,7 +1348,7 @@ namespace PeakClassMod.Handlers
                     StartCoroutine(PulseWinnerCard(_spawnedCards[WIN_INDEX], winningCard));
                 }
 
-                _rrCompleted = true; // éxito total — el finally posterior NO debe re-invocar
+                resultReported = true; // éxito total — el finally posterior NO debe re-invocar
                 // Reported right after landing, before the hold and the fade. The flag is set
                 // first, so a callback that throws is logged here and not invoked a second time by
                 // the finally block.
@@ -1370,7 +1370,7 @@ namespace PeakClassMod.Handlers
             finally
             {
                 // Always reset the state, and invoke onComplete if the happy path did not.
-                if (!_rrCompleted) {
+                if (!resultReported) {
                     // Reached only when the try ends before the normal report, such as an
                     // exception during card creation. The caller still receives winningCard
                     // exactly once.

@@ -60,7 +60,7 @@ namespace PeakClassMod.Handlers
             if (_character == null || !_character.IsLocal)
                 return;
 
-            bool hasSelfHeal = ClassManager.IsMedicActive() || ClassCheckUtil.IsMedicHat(_character);
+            bool hasSelfHeal = ClassManager.IsMedicActive() || ClassCheckUtil.IsMedic(_character);
             if (!hasSelfHeal)
             {
                 ResetState();
@@ -185,14 +185,14 @@ namespace PeakClassMod.Handlers
                 }
                 if (hudRoot == null) return;
 
-                TMP_FontAsset dafontAsset = null;
+                TMP_FontAsset darumaFont = null;
                 // Reuses the first loaded font whose name matches, searching inactive objects too;
                 // if none matches, the default TMP font stays.
                 foreach (var tmpText in Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 {
                     if (tmpText.font != null && tmpText.font.name.Contains("Daruma"))
                     {
-                        dafontAsset = tmpText.font;
+                        darumaFont = tmpText.font;
                         break;
                     }
                 }
@@ -209,9 +209,9 @@ namespace PeakClassMod.Handlers
                 rt.sizeDelta = new Vector2(450, 50);
                 _medicUIText.fontSize = 24;
                 _medicUIText.alignment = TextAlignmentOptions.Center;
-                if (dafontAsset != null)
+                if (darumaFont != null)
                 {
-                    _medicUIText.font = dafontAsset;
+                    _medicUIText.font = darumaFont;
                 }
             }
             catch (System.Exception e)

@@ -220,11 +220,11 @@ namespace PeakClassMod.Handlers
             if (_character == null || !_character.IsLocal)
                 return;
 
-            bool hasTicks = ClassManager.IsPlagueActive();
+            bool plagueActive = ClassManager.IsPlagueActive();
 
             // If the class is inactive, the player is in the airport or the player is dead, the
             // HUD hides and every timer freezes, including the K cooldown.
-            if (!hasTicks || _character.inAirport || _character.data == null || _character.data.dead)
+            if (!plagueActive || _character.inAirport || _character.data == null || _character.data.dead)
             {
                 if (_uiContainer != null && _uiContainer.activeSelf)
                 {

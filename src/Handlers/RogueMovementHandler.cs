@@ -31,7 +31,7 @@ namespace PeakClassMod.Handlers
             if (_character == null || !_character.IsLocal)
                 return;
 
-            if (!ClassManager.IsRogueActive() && !ClassCheckUtil.IsRogueHat(_character))
+            if (!ClassManager.IsRogueActive() && !ClassCheckUtil.IsRogue(_character))
             {
                 if (_wasRogue)
                 {

@@ -44,7 +44,7 @@ namespace PeakClassMod.Patches
         {
             return ch != null && ch.IsLocal &&
                    (PeakClassModPlugin.rogueActive || ClassManager.IsRogueActive()
-                    || PeakClassMod.Utils.ClassCheckUtil.IsRogueHat(ch));
+                    || PeakClassMod.Utils.ClassCheckUtil.IsRogue(ch));
         }
 
         // ─── Pending Air Jump tracking (prefix→postfix handoff) ──────────────

@@ -228,14 +228,14 @@ namespace PeakClassMod.Patches
             TriggerCurse(__instance);
         }
 
-        private static void TriggerCurse(Item __instance)
+        private static void TriggerCurse(Item item)
         {
-            if (__instance == null || __instance.holderCharacter == null) return;
+            if (item == null || item.holderCharacter == null) return;
 
-            Character holder = __instance.holderCharacter;
+            Character holder = item.holderCharacter;
             // Only the holder's own client applies the curse, so each shot curses once in co-op
             // even though this postfix runs on every client.
-            if (holder.IsLocal && ClassCheckUtil.IsGobelin(holder) && GobelinBlowgunEnforcer.IsBlowgun(__instance))
+            if (holder.IsLocal && ClassCheckUtil.IsGobelin(holder) && GobelinBlowgunEnforcer.IsBlowgun(item))
             {
                 // A second finish within 0.2 s of the last curse is ignored. For example, finishes
                 // at 10.00 and 10.15 give one curse, and another at 10.25 gives a second. Starting

@@ -357,10 +357,9 @@ namespace PeakClassMod.Patches
             // non-interactible item interactible.
             if (!__result || !PeakClassModPlugin.gobelinActive || __instance == null || interactor == null) return;
             
-            Character ch = interactor;
-            if (ClassCheckUtil.IsGobelin(ch) || (ch.IsLocal && ClassManager.IsGobelinActive()))
+            if (ClassCheckUtil.IsGobelin(interactor) || (interactor.IsLocal && ClassManager.IsGobelinActive()))
             {
-                if (GobelinBlowgunEnforcer.IsBlowgun(__instance) && HasAnyBlowgun(ch))
+                if (GobelinBlowgunEnforcer.IsBlowgun(__instance) && HasAnyBlowgun(interactor))
                 {
                     __result = false; // Hide the pickup prompt
                 }

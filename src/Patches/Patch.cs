@@ -145,20 +145,20 @@ namespace PeakClassMod.Patches
 
                     // Unless ascents are ignored, the Ascents climb stamina multiplier is applied
                     // on top of the Rogue's 1.7 scaling.
-                    float num = ignoreAscents ? stamina : stamina * Ascents.climbStaminaMultiplier;
+                    float cost = ignoreAscents ? stamina : stamina * Ascents.climbStaminaMultiplier;
 
                     // For a view not owned here nothing is spent; the result only says whether
                     // current plus extra stamina exceed the cost.
                     if (__instance.refs?.view != null && !__instance.refs.view.IsMine)
                     {
-                        __result = __instance.data.currentStamina + __instance.data.extraStamina > num;
+                        __result = __instance.data.currentStamina + __instance.data.extraStamina > cost;
                         return false;
                     }
 
                     // Bonus stamina is drained before regular stamina. With a cost of 0.17 and
                     // 0.05 extra stamina, extra drops to 0 and the remaining 0.12 comes off
                     // current stamina, which ClampStamina then bounds.
-                    float remaining = num;
+                    float remaining = cost;
 
                     // Consume bonus stamina first.
                     if (__instance.data.extraStamina > 0f)
@@ -537,10 +537,10 @@ namespace PeakClassMod.Patches
                 // and amount -0.3, the result would be 0.2, so amount becomes -0.15 and curse ends
                 // at 0.35. With 0.3 curse the computed reduction is 0.05, not negative, so the
                 // call is skipped and reports false.
-                float currentPoison = __instance.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Curse);
-                if (currentPoison + amount < 0.35f)
+                float currentCurse = __instance.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Curse);
+                if (currentCurse + amount < 0.35f)
                 {
-                    float clampedReduction = 0.35f - currentPoison;
+                    float clampedReduction = 0.35f - currentCurse;
                     if (clampedReduction >= 0f)
                     {
                         __result = false;

@@ -118,7 +118,7 @@ namespace PeakClassMod.Patches
     /// </summary>
     [HarmonyPatch(typeof(Item), nameof(Item.ContinueUsePrimary))]
     [HarmonyPriority(Priority.High)]
-    public class TechPriestConsumablePatch1_ContinueUse
+    public class TechPriestConsumablePrimary_ContinueUse
     {
         /// <summary>
         /// On a block, CancelUsePrimary stops the use in progress, and returning false skips
@@ -138,7 +138,7 @@ namespace PeakClassMod.Patches
 
     [HarmonyPatch(typeof(Item), nameof(Item.FinishCastPrimary))]
     [HarmonyPriority(Priority.High)]
-    public class TechPriestConsumablePatch1_FinishCast
+    public class TechPriestConsumablePrimary_FinishCast
     {
         /// <summary>
         /// Applies the same block at FinishCastPrimary, so a use that reaches the end of its cast

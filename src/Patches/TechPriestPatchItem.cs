@@ -56,19 +56,19 @@ namespace PeakClassMod.Patches
 
     [HarmonyPatch(typeof(Item), "ContinueUseSecondary")]
     [HarmonyPriority(Priority.High)]
-    public class TechPriestConsumablePatch2_ContinueUse
+    public class TechPriestConsumableSecondary_ContinueUse
     {
         static bool Prefix(Item __instance)
         {
-            // isSelfCast is true only when the item can or must target a friend and Interaction
+            // isFriendCast is true only when the item can or must target a friend and Interaction
             // reports a valid target. In that case use on another player is never blocked.
-            bool isSelfCast = __instance != null &&
+            bool isFriendCast = __instance != null &&
               (__instance.canUseOnFriend || __instance.mustUseOnFriend) &&
               Interaction.instance != null &&
               Interaction.instance.hasValidTargetCharacter;
 
             if (
-                !isSelfCast && TechPriestItemChecker.ShouldBlock(__instance))
+                !isFriendCast && TechPriestItemChecker.ShouldBlock(__instance))
             {
                 // CancelUseSecondary ends the use in progress, so the player is not left stuck
                 // mid-use once the original is skipped.
@@ -81,20 +81,20 @@ namespace PeakClassMod.Patches
 
     [HarmonyPatch(typeof(Item), "FinishCastSecondary")]
     [HarmonyPriority(Priority.High)]
-    public class TechPriestConsumablePatch2_FinishCast
+    public class TechPriestConsumableSecondary_FinishCast
     {
         static bool Prefix(Item __instance)
         {
 
             // Same test as in ContinueUseSecondary, so a cast that was allowed to continue is also
             // allowed to finish.
-            bool isSelfCast = __instance != null &&
+            bool isFriendCast = __instance != null &&
               (__instance.canUseOnFriend || __instance.mustUseOnFriend) &&
               Interaction.instance != null &&
               Interaction.instance.hasValidTargetCharacter;
 
             if (
-                !isSelfCast && TechPriestItemChecker.ShouldBlock(__instance))
+                !isFriendCast && TechPriestItemChecker.ShouldBlock(__instance))
 
             {
                 __instance.CancelUseSecondary();

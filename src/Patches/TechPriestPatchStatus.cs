@@ -34,7 +34,7 @@ namespace PeakClassMod.Patches
     // ============================================================
 
     [HarmonyPatch(typeof(Character), "AddExtraStamina")]
-    public class TechPriestStaminaPatch1
+    public class TechPriestExtraStaminaPatch
     {
         /// <summary>
         /// Skipping AddExtraStamina means a Tech Priest never gains extra stamina through this
@@ -47,7 +47,7 @@ namespace PeakClassMod.Patches
     }
 
     [HarmonyPatch(typeof(Character), "SetExtraStamina")]
-    public class TechPriestStaminaPatch1_Set
+    public class TechPriestExtraStaminaPatch_Set
     {
         /// <summary>
         /// SetExtraStamina is blocked as well, so extra stamina cannot be written directly either.
@@ -59,7 +59,7 @@ namespace PeakClassMod.Patches
     }
 
     [HarmonyPatch(typeof(CharacterAfflictions), "SubtractStatus")]
-    public class TechPriestNoHealInjuryPatch
+    public class TechPriestNoHungerReliefPatch
     {
         /// <summary>
         /// Only Hunger is protected here. Every other status type is still subtracted normally for
@@ -115,7 +115,7 @@ namespace PeakClassMod.Patches
 
     // Bloquear aplicación de Affliction_InfiniteStamina (omnistamina)
     [HarmonyPatch(typeof(Affliction_InfiniteStamina), "OnApplied")]
-    public class TechPriestStaminaPatch2
+    public class TechPriestInfiniteStaminaPatch
     {
         /// <summary>
         /// Also guards OnApplied, so an InfiniteStamina that got into the list by another route
@@ -129,7 +129,7 @@ namespace PeakClassMod.Patches
 
     // Bloquear actualización de Affliction_InfiniteStamina
     [HarmonyPatch(typeof(Affliction_InfiniteStamina), "UpdateEffect")]
-    public class TechPriestStaminaPatch2_Update
+    public class TechPriestInfiniteStaminaPatch_Update
     {
         /// <summary>
         /// Skipping UpdateEffect every tick stops an already present InfiniteStamina from acting on
@@ -166,7 +166,7 @@ namespace PeakClassMod.Patches
                     if (__result < 0.35f)
                         __result = 0.35f;
                 }
-                else if (__instance.character.IsLocal && ClassManager.IsMedicActive() && ClassCheckUtil.IsMedicHat(__instance.character))
+                else if (__instance.character.IsLocal && ClassManager.IsMedicActive() && ClassCheckUtil.IsMedic(__instance.character))
                 {
                     // The Medic floor works the same way with 0.15, for example 0.05 becomes 0.15.
                     if (__result < 0.15f)
@@ -203,49 +203,49 @@ namespace PeakClassMod.Patches
             // 🔹 BLOQUEO PARA TECH PRIEST (índice 7)
             if (ClassCheckUtil.IsTechPriest(character))
             {
-                int hungerIndex = 7;
+                int weightIndex = (int)CharacterAfflictions.STATUSTYPE.Weight;
                 // This runs after every UpdateNormalStatuses, so whatever the game accumulates in
                 // slot 7 is reset to 0 on each update.
-                __instance.currentStatuses[hungerIndex] = 0f;
+                __instance.currentStatuses[weightIndex] = 0f;
             }
 
             // 🔹 BLOQUEO PARA MUSHROOM (índice 3)
             if (ClassCheckUtil.IsMushroom(character))
             {
-                int injuryIndex = 3;
+                int poisonIndex = (int)CharacterAfflictions.STATUSTYPE.Poison;
                 // Mushroom has slot 3 zeroed on every update, alongside Poison being reported as 0
                 // by GetCurrentStatus.
-                __instance.currentStatuses[injuryIndex] = 0f;
+                __instance.currentStatuses[poisonIndex] = 0f;
             }
 
             // 🔹 BLOQUEO PARA GOBELIN (índice 10)
             if (ClassCheckUtil.IsGobelin(character))
             {
-                int poisonIndex = 10;
+                int sporesIndex = (int)CharacterAfflictions.STATUSTYPE.Spores;
                 // Gobelin has slot 10 zeroed on every update, alongside Spores being reported as 0
                 // by GetCurrentStatus.
-                __instance.currentStatuses[poisonIndex] = 0f;
+                __instance.currentStatuses[sporesIndex] = 0f;
             }
 
             // 🔸 FIX VISUAL PARA MEDIC (👒)
-            if (character.IsLocal && ClassManager.IsMedicActive() && ClassCheckUtil.IsMedicHat(character))
+            if (character.IsLocal && ClassManager.IsMedicActive() && ClassCheckUtil.IsMedic(character))
             {
-                int staminaIndex = 5;
-                // Slot 5 gets the same 0.15 floor for the local Medic as Curse does, for example
-                // 0.1 becomes 0.15.
-                if (__instance.currentStatuses[staminaIndex] < 0.15f)
+                int curseIndex = (int)CharacterAfflictions.STATUSTYPE.Curse;
+                // Slot 5 (Curse) gets the same 0.15 floor for the local Medic as GetCurrentStatus
+                // reports, for example 0.1 becomes 0.15.
+                if (__instance.currentStatuses[curseIndex] < 0.15f)
                 {
-                    __instance.currentStatuses[staminaIndex] = 0.15f;
+                    __instance.currentStatuses[curseIndex] = 0.15f;
                 }
             }
             // The General floor is checked after the Medic floor. If both applied, the higher 0.35
             // would end up in slot 5.
             if (character.IsLocal && ClassManager.IsGeneralActive() && ClassCheckUtil.IsGeneral(character))
             {
-                int staminaIndex = 5;
-                if (__instance.currentStatuses[staminaIndex] < 0.35f)
+                int curseIndex = (int)CharacterAfflictions.STATUSTYPE.Curse;
+                if (__instance.currentStatuses[curseIndex] < 0.35f)
                 {
-                    __instance.currentStatuses[staminaIndex] = 0.35f;
+                    __instance.currentStatuses[curseIndex] = 0.35f;
                 }
             }
         }

@@ -28,7 +28,7 @@ public static class ClassCheckUtil
         return (ch != null && ch.IsLocal && ClassManager.IsTechPriestActive()) || HatUtils.HasAnyHat(ch, new string[] { "Hat_10_Crab", "Hat_Crab", "Crab Hat", "Crab" });
     }
 
-    public static bool IsMedicHat(Character ch)
+    public static bool IsMedic(Character ch)
     {
         return (ch != null && ch.IsLocal && ClassManager.IsMedicActive()) || HatUtils.HasAnyHat(ch, new string[] { "Hat_Medic", "MedicHelmet", "Medic" });
     }
@@ -38,12 +38,12 @@ public static class ClassCheckUtil
         return (ch != null && ch.IsLocal && ClassManager.IsMushroomancerActive()) || HatUtils.HasAnyHat(ch, new string[] { "Hat_Mushroom", "Mushroom" });
     }
 
-    public static bool IsRogueHat(Character ch)
+    public static bool IsRogue(Character ch)
     {
         return (ch != null && ch.IsLocal && ClassManager.IsRogueActive()) || HatUtils.HasAnyHat(ch, new string[] { "Hat_NinjaHeadband", "NinjaHeadband", "Ninja", "Headband" });
     }
 
-    public static bool IsGreatEpeeHat(Character ch)
+    public static bool IsGreatEpee(Character ch)
     {
         return (ch != null && ch.IsLocal && ClassManager.IsGreatEpeeActive()) || HatUtils.HasAnyHat(ch, new string[] { "Hat_Propeller", "Propeller" });
     }

@@ -12,8 +12,8 @@ public static class DaySegmentUtils
         {
             return true;
         }
-        string text = DayNightManager.instance.TimeOfDayString();
-        if (text != "night" && text != "evening")
+        string timeOfDay = DayNightManager.instance.TimeOfDayString();
+        if (timeOfDay != "night" && timeOfDay != "evening")
         {
             return true;
         }

@@ -47,9 +47,9 @@ public static class GobelinDiet
         }
         // Strips the "(Clone)" suffix that Unity adds to spawned copies. For example,
         // "Shroomberry_Red(Clone)" becomes "shroomberry_red" and matches the set.
-        string text = (item.name ?? "").Replace("(Clone)", "").Trim().ToLowerInvariant();
+        string goName = (item.name ?? "").Replace("(Clone)", "").Trim().ToLowerInvariant();
         string uiName = (item.UIData?.itemName ?? "").ToLowerInvariant();
-        if (NaturalItemNames.Contains(item.name) || NaturalItemNames.Contains(text))
+        if (NaturalItemNames.Contains(item.name) || NaturalItemNames.Contains(goName))
         {
             return true;
         }
@@ -61,7 +61,7 @@ public static class GobelinDiet
         // Checks both the object name and the display name, so a keyword in either one is enough.
         foreach (string keyword in NaturalKeywords)
         {
-            if (text.Contains(keyword) || uiName.Contains(keyword))
+            if (goName.Contains(keyword) || uiName.Contains(keyword))
             {
                 return true;
             }
@@ -79,12 +79,12 @@ public static class GobelinDiet
         {
             return false;
         }
-        string text = (item.name ?? "").ToLowerInvariant();
+        string goName = (item.name ?? "").ToLowerInvariant();
         string uiName = (item.UIData?.itemName ?? "").ToLowerInvariant();
         string[] medicalKeywords = new string[] { "bandage", "firstaid", "medkit", "kit", "salve", "splint", "pill", "cure", "healingpuff", "puff" };
         foreach (string keyword in medicalKeywords)
         {
-            if (text.Contains(keyword) || uiName.Contains(keyword))
+            if (goName.Contains(keyword) || uiName.Contains(keyword))
             {
                 return true;
             }
@@ -130,8 +130,8 @@ public static class GobelinDiet
         Action_PlayAnimation playAnimation = item.GetComponent<Action_PlayAnimation>();
         if (playAnimation != null && !string.IsNullOrEmpty(playAnimation.animationName))
         {
-            string text = playAnimation.animationName.ToLowerInvariant();
-            if (text.Contains("eat") || text.Contains("drink") || text.Contains("consume"))
+            string animName = playAnimation.animationName.ToLowerInvariant();
+            if (animName.Contains("eat") || animName.Contains("drink") || animName.Contains("consume"))
             {
                 return true;
             }
@@ -139,8 +139,8 @@ public static class GobelinDiet
         ItemUseFeedback useFeedback = item.GetComponent<ItemUseFeedback>();
         if (useFeedback != null && !string.IsNullOrEmpty(useFeedback.useAnimation))
         {
-            string text = useFeedback.useAnimation.ToLowerInvariant();
-            if (text.Contains("eat") || text.Contains("drink") || text.Contains("consume"))
+            string animName = useFeedback.useAnimation.ToLowerInvariant();
+            if (animName.Contains("eat") || animName.Contains("drink") || animName.Contains("consume"))
             {
                 return true;
             }
@@ -185,11 +185,11 @@ public static class GobelinDiet
         }
         // Keyword fallback for items that no food test recognised, for example an item whose
         // display name contains "granola" but has no hunger component.
-        string text = (item.name ?? "").Replace("(Clone)", "").Trim().ToLowerInvariant();
+        string goName = (item.name ?? "").Replace("(Clone)", "").Trim().ToLowerInvariant();
         string uiName = (item.UIData?.itemName ?? "").ToLowerInvariant();
         foreach (string keyword in PackagedKeywords)
         {
-            if (HasKeyword(text, keyword) || HasKeyword(uiName, keyword))
+            if (HasKeyword(goName, keyword) || HasKeyword(uiName, keyword))
             {
                 return true;
             }

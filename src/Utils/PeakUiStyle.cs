@@ -206,7 +206,7 @@ namespace PeakClassMod.Utils
             };
 
             Color baseBlue = new Color(0.106f, 0.518f, 0.839f, 1f);      // Vibrant Freedom Blue
-            Color darkerDot = new Color(0.165f, 0.584f, 0.902f, 1f);    // Lighter dot for visibility
+            Color lighterDot = new Color(0.165f, 0.584f, 0.902f, 1f);    // Lighter dot for visibility
 
             // One dot per diagonal quarter. Tiling then staggers the dots from row to row.
             Vector2 c1 = new Vector2(8f, 8f);
@@ -224,7 +224,7 @@ namespace PeakClassMod.Utils
                     // 5.0 get the base colour. At a distance of 4.3, t = 1 − 0.7 / 1.4 = 0.5,
                     // giving the midpoint.
                     float t = 1f - Mathf.Clamp01((dist - (radius - 1f)) / 1.4f);
-                    Color blend = Color.Lerp(baseBlue, darkerDot, t);
+                    Color blend = Color.Lerp(baseBlue, lighterDot, t);
                     tex.SetPixel(x, y, blend);
                 }
             }

@@ -227,9 +227,9 @@ namespace PeakClassMod.Utils
                     cell.transform.SetParent(overlayRoot.transform, false);
                     Image bg = cell.AddComponent<Image>();
                     bg.color = new Color(0.055f, 0.135f, 0.28f, 0.78f);
-                    Outline blueOutline = cell.AddComponent<Outline>();
-                    blueOutline.effectColor = new Color(1f, 1f, 1f, 0.72f);
-                    blueOutline.effectDistance = new Vector2(0.8f, -0.8f);
+                    Outline cellOutline = cell.AddComponent<Outline>();
+                    cellOutline.effectColor = new Color(1f, 1f, 1f, 0.72f);
+                    cellOutline.effectDistance = new Vector2(0.8f, -0.8f);
 
                     RectTransform cellRT = cell.GetComponent<RectTransform>();
                     cellRT.anchorMin = new Vector2(xMin, yMin);
@@ -256,11 +256,11 @@ namespace PeakClassMod.Utils
                     GameObject summaryObj = new GameObject("ClassSummary");
                     summaryObj.transform.SetParent(cell.transform, false);
                     TextMeshProUGUI content = summaryObj.AddComponent<TextMeshProUGUI>();
-                    RectTransform c1 = summaryObj.GetComponent<RectTransform>();
-                    c1.anchorMin = new Vector2(0f, 0f);
-                    c1.anchorMax = new Vector2(1f, 1f);
-                    c1.offsetMin = new Vector2(36f, 2f);
-                    c1.offsetMax = new Vector2(-4f, -2f);
+                    RectTransform summaryRT = summaryObj.GetComponent<RectTransform>();
+                    summaryRT.anchorMin = new Vector2(0f, 0f);
+                    summaryRT.anchorMax = new Vector2(1f, 1f);
+                    summaryRT.offsetMin = new Vector2(36f, 2f);
+                    summaryRT.offsetMax = new Vector2(-4f, -2f);
                     PeakUiStyle.ApplyCrispDaruma(content, 6.8f, TextAlignmentOptions.Left);
                     content.color = Color.white;
                     // Negative spacing packs the name and bullets tighter, so more lines fit in

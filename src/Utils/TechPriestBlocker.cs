@@ -86,7 +86,7 @@ namespace PeakClassMod.Utils
             // simply matches no name or prompt keyword.
             if (item == null) return false;
             string goName = (item.name ?? "").ToLowerInvariant();
-            string prompt = (item.UIData?.itemName ?? "").ToLowerInvariant();
+            string uiName = (item.UIData?.itemName ?? "").ToLowerInvariant();
             string primaryPrompt = (item.UIData?.mainInteractPrompt ?? "").ToLowerInvariant();
             string altPrompt = (item.UIData?.secondaryInteractPrompt ?? "").ToLowerInvariant();
 
@@ -97,7 +97,7 @@ namespace PeakClassMod.Utils
             // longer name: an object named HotAirBalloon_Red is allowlisted through "balloon".
             foreach (var keyword in AllowedKeywords)
             {
-                if (goName.Contains(keyword) || prompt.Contains(keyword))
+                if (goName.Contains(keyword) || uiName.Contains(keyword))
                 {
                     isWhitelisted = true;
                     break;
@@ -112,7 +112,7 @@ namespace PeakClassMod.Utils
                 // rope with none of them returns false here, while an allowlisted name on an item
                 // carrying Action_RestoreHunger falls through and is blocked by the first check
                 // below.
-                bool hasSafeActions = item.GetComponentInChildren<Action_ModifyStatus>(true) != null ||
+                bool hasConsumableActions = item.GetComponentInChildren<Action_ModifyStatus>(true) != null ||
                                       item.GetComponentInChildren<Action_ClearAllStatus>(true) != null ||
                                       item.GetComponentInChildren<Action_GiveExtraStamina>(true) != null ||
                                       item.GetComponentInChildren<Action_ApplyInfiniteStamina>(true) != null ||
@@ -122,7 +122,7 @@ namespace PeakClassMod.Utils
 
                 // Allowlisted items that do carry such an action are not returned here and run
                 // through every check below like any other item.
-                if (!hasSafeActions)
+                if (!hasConsumableActions)
                 {
                     return false; // Truly safe Techpriest tool (balloons, ropes, flares, etc.)
                 }
@@ -235,11 +235,11 @@ namespace PeakClassMod.Utils
                         }
                         if (apply.extraAfflictions != null)
                         {
-                            foreach (var ex in apply.extraAfflictions)
+                            foreach (var extra in apply.extraAfflictions)
                             {
-                                if (ex != null)
+                                if (extra != null)
                                 {
-                                    string typeName = ex.GetType().Name.ToLowerInvariant();
+                                    string typeName = extra.GetType().Name.ToLowerInvariant();
                                     if (typeName.Contains("fasterboi") || typeName.Contains("stamina") || typeName.Contains("energy") || typeName.Contains("heal") || typeName.Contains("bonus") || typeName.Contains("nohunger"))
                                     {
                                         return true;
@@ -258,22 +258,22 @@ namespace PeakClassMod.Utils
                 // keyword of three letters or fewer must stand as a word of its own. The order
                 // of the four loops does not change the outcome, since every hit returns true; a
                 // keyword held by two lists, such as candy, simply stops at the first.
-                if (GobelinDiet.HasKeyword(goName, k) || GobelinDiet.HasKeyword(prompt, k)) return true;
+                if (GobelinDiet.HasKeyword(goName, k) || GobelinDiet.HasKeyword(uiName, k)) return true;
             }
 
             foreach (var k in FoodKeywords)
             {
-                if (GobelinDiet.HasKeyword(goName, k) || GobelinDiet.HasKeyword(prompt, k)) return true;
+                if (GobelinDiet.HasKeyword(goName, k) || GobelinDiet.HasKeyword(uiName, k)) return true;
             }
 
             foreach (var k in HealingKeywords)
             {
-                if (GobelinDiet.HasKeyword(goName, k) || GobelinDiet.HasKeyword(prompt, k)) return true;
+                if (GobelinDiet.HasKeyword(goName, k) || GobelinDiet.HasKeyword(uiName, k)) return true;
             }
 
             foreach (var k in StaminaKeywords)
             {
-                if (GobelinDiet.HasKeyword(goName, k) || GobelinDiet.HasKeyword(prompt, k)) return true;
+                if (GobelinDiet.HasKeyword(goName, k) || GobelinDiet.HasKeyword(uiName, k)) return true;
             }
 
             // GobelinDiet's three food tests come after the keyword lists, so an item whose names
