@@ -372,7 +372,7 @@ namespace PeakClassMod
             lastStaminaZeroTime[actorNum] = Time.time;
 
             // Adds a small amount of curse as the cost of the mechanic.
-            AfflictionHelper.AddStatus(character, CharacterAfflictions.STATUSTYPE.Curse, 0.02f,
+            AfflictionHelper.AddStatus(character, CharacterAfflictions.STATUSTYPE.Curse, ClassBalance.MUSHROOM_CURSE_AMOUNT,
                 fromRPC: false, playEffects: true, notify: true, ignoreInvincibility: true, ignoreSkeleton: false);
 
             // Gives a random fungus
@@ -519,7 +519,7 @@ namespace PeakClassMod
                             };
                             // The long totalTime keeps it from running out on its own;
                             // RemoveFasterBoi is what takes it away.
-                            boi.totalTime = 99999f;
+                            boi.totalTime = ClassBalance.GREATEPEE_EFFECT_DURATION;
                             character.refs.afflictions.AddAffliction(boi);
                         }
                     }
@@ -540,7 +540,7 @@ namespace PeakClassMod
             yield return new WaitForSeconds(5f);
             while (PeakClassModPlugin.greatEpeeActive && character != null && character.IsLocal)
             {
-                float delay = UnityEngine.Random.Range(30f, 60f);
+                float delay = UnityEngine.Random.Range(ClassBalance.GREATEPEE_SLEEP_MIN, ClassBalance.GREATEPEE_SLEEP_MAX);
                 yield return new WaitForSeconds(delay);
                 // Rechecked after the random wait, because the class may have been switched during
                 // it.
@@ -732,7 +732,7 @@ namespace PeakClassMod
                     hatName.IndexOf("FlowerCrown", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     hatName.IndexOf("Gobelin", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                items.Add("HealingDart Variant"); items.Add("MagicBean");
+                items.Add(ClassBalance.BLOWGUN); items.Add("MagicBean");
             }
             else if (hatName.IndexOf("Chef", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     hatName.IndexOf("Cook", StringComparison.OrdinalIgnoreCase) >= 0)

@@ -100,7 +100,7 @@ namespace PeakClassMod.Handlers
             {
                 // The affliction is built with 3 and 1.8f. If AddAffliction throws, the exception
                 // is discarded and _appliedLowGrav stays false.
-                _character.refs?.afflictions?.AddAffliction(new Affliction_LowGravity(3, 1.8f), true);
+                _character.refs?.afflictions?.AddAffliction(new Affliction_LowGravity(3, ClassBalance.ASTRONAUT_LOW_GRAV_DURATION), true);
                 _appliedLowGrav = true;
             }
             catch { }
@@ -174,10 +174,10 @@ namespace PeakClassMod.Handlers
         private void ApplyAstronautStats()
         {
             // Impulso de salto: 1200
-            _jumpImpulseField?.SetValue(1200f);
+            _jumpImpulseField?.SetValue(ClassBalance.ASTRONAUT_JUMP_IMPULSE);
 
             // Velocidad lenta al sprintar: 1.7
-            _sprintMultiplierField?.SetValue(1.7f);
+            _sprintMultiplierField?.SetValue(ClassBalance.ASTRONAUT_SPRINT_MULT);
 
             // Cancelar cualquier efecto de baja gravedad previo si estamos en el suelo
             if (_character.data.isGrounded)

@@ -96,7 +96,7 @@ namespace PeakClassMod.Handlers
                     break;
                 case "Medic":
                     ClassManager.ActivateMedicClass();
-                    ClassManager.ApplyClassCurseFloor(_character, 0.15f);
+                    ClassManager.ApplyClassCurseFloor(_character, ClassBalance.MEDIC_CURSE);
                     break;
                 case "Tech-Priest":
                     ClassManager.ActivateTechPriestClass();
@@ -114,7 +114,7 @@ namespace PeakClassMod.Handlers
                     break;
                 case "General":
                     ClassManager.ActivateGeneralClass();
-                    ClassManager.ApplyClassCurseFloor(_character, 0.35f);
+                    ClassManager.ApplyClassCurseFloor(_character, ClassBalance.GENERAL_CURSE_MIN);
                     break;
                 case "Astronaut":
                     ClassManager.ActivateAstronautClass();

@@ -42,7 +42,7 @@ namespace PeakClassMod.Handlers
                             ClassModNetwork.GetPlayerClass(_character) == "Gobelin";
             }
 
-            float targetScale = isGobelin ? 0.5f : 1f;
+            float targetScale = isGobelin ? ClassBalance.GOBELIN_SIZE : 1f;
             // Only the x axis is compared. Because the scale is written only when it is more than
             // 0.02 off, the lift below happens once per change and not on every check.
             if (Mathf.Abs(transform.localScale.x - targetScale) > 0.02f)

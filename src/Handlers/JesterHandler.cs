@@ -183,7 +183,7 @@ public class JesterHandler : MonoBehaviour
             if (ui != null && ui.IsBusy)
                 return;
 
-            if (Time.time - _lastRollTime < 60f)
+            if (Time.time - _lastRollTime < ClassBalance.JESTER_COOLDOWN)
                 return;
 
             // Require a held item and valid references
@@ -220,12 +220,12 @@ public class JesterHandler : MonoBehaviour
             {
                 // Clamped at zero: starting from 0.3, the subtraction gives -0.1, which becomes 0.
                 // sinceUseStamina is set to 0 together with it.
-                _character.data.currentStamina = Mathf.Max(0f, _character.data.currentStamina - 0.4f);
+                _character.data.currentStamina = Mathf.Max(0f, _character.data.currentStamina - ClassBalance.JESTER_ROLL_STAMINA_COST);
                 _character.data.sinceUseStamina = 0f;
             }
 
             // Apply 10% hunger per use
-            if (!AfflictionHelper.AddStatus(_character, CharacterAfflictions.STATUSTYPE.Hunger, 0.1f, false, true, true, true, false))
+            if (!AfflictionHelper.AddStatus(_character, CharacterAfflictions.STATUSTYPE.Hunger, ClassBalance.JESTER_ROLL_HUNGER_COST, false, true, true, true, false))
             {
                 // A failed hunger add is only logged; the roll continues with the stamina already
                 // spent.
@@ -432,7 +432,7 @@ public class JesterHandler : MonoBehaviour
             if (ui != null && ui.IsBusy)
                 return;
 
-            if (Time.time - _lastCoinTime < 120f)
+            if (Time.time - _lastCoinTime < ClassBalance.JESTER_COIN_COOLDOWN)
                 return;
 
             _coinStartTime = Time.time;
@@ -482,7 +482,7 @@ public class JesterHandler : MonoBehaviour
                         }
                         else
                         {
-                            _character.refs.afflictions.AddAffliction(new Affliction_InfiniteStamina(7.0f), false);
+                            _character.refs.afflictions.AddAffliction(new Affliction_InfiniteStamina(ClassBalance.JESTER_COIN_BUFF_DURATION), false);
                         }
 
                         // Add 35% extra stamina
@@ -734,8 +734,8 @@ public class JesterHandler : MonoBehaviour
 
         // Remaining time is the cooldown minus the time since the last completion. For example, a
         // roll completed at 100 s shows 30 s left at 130 s, and a value of 0 or less means ready.
-        float remainingRoll = 60f - (Time.time - _lastRollTime);
-        float remainingCoin = 120f - (Time.time - _lastCoinTime);
+        float remainingRoll = ClassBalance.JESTER_COOLDOWN - (Time.time - _lastRollTime);
+        float remainingCoin = ClassBalance.JESTER_COIN_COOLDOWN - (Time.time - _lastCoinTime);
 
         string slotPart;
         // With no held item, the hold hint is shown even while the roll is cooling down, because a

@@ -28,7 +28,7 @@ namespace PeakClassMod.Handlers
         /// Only a heal that actually lowers injury takes one from this pool; ResetState restores it
         /// to 10 whenever the ability is lost.
         /// </summary>
-        private int _healsRemaining = 10;
+        private int _healsRemaining = ClassBalance.MEDIC_MAX_HEALS;
         /// <summary>
         /// Starts at -10 so the first press is never blocked: at Time.time 0, 0 - (-10) = 10 s,
         /// past the 2 s cooldown, and UpdateUI shows READY.
@@ -100,9 +100,9 @@ namespace PeakClassMod.Handlers
 
             // Runs every frame while the ability is absent, so a spent pool refills as soon as
             // neither the class nor the hat applies.
-            if (_healsRemaining < 10)
+            if (_healsRemaining < ClassBalance.MEDIC_MAX_HEALS)
             {
-                _healsRemaining = 10;
+                _healsRemaining = ClassBalance.MEDIC_MAX_HEALS;
             }
         }
 
@@ -125,7 +125,7 @@ namespace PeakClassMod.Handlers
                 _lastHealTime = Time.time;
                 
                 // Subtract 10% injury
-                _afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.1f, false, false);
+                _afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Injury, ClassBalance.MEDIC_HEAL_AMOUNT, false, false);
 
                 // Play local VFX and healing SFX locally for self-cast
                 PlayLocalHealEffects();

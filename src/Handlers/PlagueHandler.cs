@@ -31,7 +31,7 @@ namespace PeakClassMod.Handlers
         /// Counts down in seconds only while Update gets past its guards; it starts full, so K is
         /// unavailable for the first 15 minutes after a run start or reset.
         /// </summary>
-        private float _activeCooldown = 900f; // 15 min cooldown for active
+        private float _activeCooldown = ClassBalance.PLAGUE_ACTIVE_COOLDOWN; // 15 min cooldown for active
         /// <summary>
         /// Limits the automatic starting tick to one attempt per run or reset, even if the player
         /// later has none.
@@ -65,7 +65,7 @@ namespace PeakClassMod.Handlers
             // they are.
             _hasSpawnedInitialTick = false;
             _noTickTimer = 0f;
-            _activeCooldown = 900f;
+            _activeCooldown = ClassBalance.PLAGUE_ACTIVE_COOLDOWN;
             _lastTickCount = -1;
         }
 
@@ -73,7 +73,7 @@ namespace PeakClassMod.Handlers
         {
             _hasSpawnedInitialTick = false;
             _noTickTimer = 0f;
-            _activeCooldown = 900f;
+            _activeCooldown = ClassBalance.PLAGUE_ACTIVE_COOLDOWN;
             _lastTickCount = -1;
 
             if (_uiContainer != null && _uiContainer.activeSelf)
@@ -174,8 +174,8 @@ namespace PeakClassMod.Handlers
                 // Lifetime is scaled over 300 seconds, so each tick adds 0.05 when attached and
                 // 0.20 from 300 s on. Example: ticks at 60 s and 400 s give 0.05 + 0.15 × 0.2 =
                 // 0.08 and 0.20, total 0.28, shown as +28% wt.
-                float progress = Mathf.Clamp01(currentLifeTime / 300f);
-                totalPenalty += Mathf.Lerp(0.05f, 0.20f, progress);
+                float progress = Mathf.Clamp01(currentLifeTime / ClassBalance.PLAGUE_TICK_GROWTH_DURATION);
+                totalPenalty += Mathf.Lerp(ClassBalance.PLAGUE_TICK_WEIGHT_MIN, ClassBalance.PLAGUE_TICK_WEIGHT_MAX, progress);
             }
             return totalPenalty;
         }
@@ -191,7 +191,7 @@ namespace PeakClassMod.Handlers
             if (_character.data == null || _character.data.dead) return false;
             if (_character.photonView == null) return false;
 
-            if (GetAttachedTickCount(_character) >= 3) return false;
+            if (GetAttachedTickCount(_character) >= ClassBalance.PLAGUE_MAX_TICKS) return false;
 
             try
             {
@@ -261,11 +261,11 @@ namespace PeakClassMod.Handlers
                 _noTickTimer += Time.deltaTime;
                 // Injury grows by 0.008 per second, so a full 60 s without ticks adds about 0.48
                 // before the regrow.
-                PeakClassMod.Utils.AfflictionHelper.AddStatus(_character, CharacterAfflictions.STATUSTYPE.Injury, 0.008f * Time.deltaTime, false, false, false, true);
+                PeakClassMod.Utils.AfflictionHelper.AddStatus(_character, CharacterAfflictions.STATUSTYPE.Injury, ClassBalance.PLAGUE_BLEED_PER_SECOND * Time.deltaTime, false, false, false, true);
 
                 // After 60 s a spawn is attempted every frame until one succeeds; only a success
                 // restarts the timer.
-                if (_noTickTimer >= 60f)
+                if (_noTickTimer >= ClassBalance.PLAGUE_AUTO_REGEN_DELAY)
                 {
                     if (TrySpawnTickOnSelf())
                     {
@@ -280,13 +280,13 @@ namespace PeakClassMod.Handlers
             }
 
             // --- Manual Active (K Key) ---
-            if (Input.GetKeyDown(KeyCode.K) && _activeCooldown <= 0f && ticks < 3)
+            if (Input.GetKeyDown(KeyCode.K) && _activeCooldown <= 0f && ticks < ClassBalance.PLAGUE_MAX_TICKS)
             {
                 // A K press does nothing during the cooldown or at three ticks; a failed spawn
                 // leaves the cooldown at zero, so the next press tries again.
                 if (TrySpawnTickOnSelf())
                 {
-                    _activeCooldown = 900f; // 15 min cooldown
+                    _activeCooldown = ClassBalance.PLAGUE_ACTIVE_COOLDOWN; // 15 min cooldown
                     _noTickTimer = 0f;
                     ticks = GetAttachedTickCount(_character);
                 }
@@ -380,13 +380,13 @@ namespace PeakClassMod.Handlers
             if (_activeCooldown <= 0f)
             {
                 // Tick ready state
-                if (tickCount < 3)
+                if (tickCount < ClassBalance.PLAGUE_MAX_TICKS)
                 {
-                    ticksStr = $"<color=#7CFF9B>[K]</color> Ticks: {tickCount}/{3} <color=#D6E8FF>(+{penaltyPercent}% wt)</color> <color=#7CFF9B>[READY]</color>";
+                    ticksStr = $"<color=#7CFF9B>[K]</color> Ticks: {tickCount}/{ClassBalance.PLAGUE_MAX_TICKS} <color=#D6E8FF>(+{penaltyPercent}% wt)</color> <color=#7CFF9B>[READY]</color>";
                 }
                 else
                 {
-                    ticksStr = $"<color=#B0BEC5>[K]</color> Ticks: {tickCount}/{3} <color=#D6E8FF>(+{penaltyPercent}% wt)</color> <color=#B0BEC5>[MAX]</color>";
+                    ticksStr = $"<color=#B0BEC5>[K]</color> Ticks: {tickCount}/{ClassBalance.PLAGUE_MAX_TICKS} <color=#D6E8FF>(+{penaltyPercent}% wt)</color> <color=#B0BEC5>[MAX]</color>";
                 }
             }
             else
@@ -395,14 +395,14 @@ namespace PeakClassMod.Handlers
                 int minutes = Mathf.FloorToInt(_activeCooldown / 60f);
                 // Example: 754.3 s left gives 12 minutes and 34 seconds, shown as (12:34).
                 int seconds = Mathf.FloorToInt(_activeCooldown % 60f);
-                ticksStr = $"<color=#7CE8FF>[K]</color> Ticks: {tickCount}/{3} <color=#D6E8FF>(+{penaltyPercent}% wt)</color> <color=#FFE066>({minutes:00}:{seconds:00})</color>";
+                ticksStr = $"<color=#7CE8FF>[K]</color> Ticks: {tickCount}/{ClassBalance.PLAGUE_MAX_TICKS} <color=#D6E8FF>(+{penaltyPercent}% wt)</color> <color=#FFE066>({minutes:00}:{seconds:00})</color>";
             }
 
             if (tickCount == 0)
             {
                 // Counts down to the next regrow attempt, rounded up: 12.3 s elapsed shows 48s. It
                 // stays at 0 while spawns keep failing.
-                int bleedingSeconds = Mathf.CeilToInt(Mathf.Max(0f, 60f - _noTickTimer));
+                int bleedingSeconds = Mathf.CeilToInt(Mathf.Max(0f, ClassBalance.PLAGUE_AUTO_REGEN_DELAY - _noTickTimer));
                 _plagueUIText.text = $"{ticksStr}\n<color=#FF8585>BLEEDING! Regen in {bleedingSeconds}s</color>";
             }
             else

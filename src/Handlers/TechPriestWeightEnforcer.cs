@@ -27,7 +27,7 @@ namespace PeakClassMod.Handlers
             _character = GetComponent<Character>();
             // Used as an index into currentStatuses; the length checks below skip the write when
             // the array is too short.
-            _weightIndex = 7; // Weight affliction index
+            _weightIndex = (int)CharacterAfflictions.STATUSTYPE.Weight;
             if (_character?.refs != null)
             {
                 _afflictions = _character.refs.afflictions;

@@ -36,7 +36,7 @@ namespace PeakClassMod.Patches
                 {
                     // This is zeroed after every vanilla update, so whatever builds up in this
                     // slot during a frame never carries into the next one.
-                    __instance.currentStatuses[10] = 0f; 
+                    __instance.currentStatuses[(int)CharacterAfflictions.STATUSTYPE.Spores] = 0f; 
                 }
 
                 if (__instance.afflictionList != null)
@@ -68,7 +68,7 @@ namespace PeakClassMod.Patches
                 if (__instance.currentStatuses != null)
                 {
                     // This is the same slot that the Plague branch below clears.
-                    __instance.currentStatuses[3] = 0f;
+                    __instance.currentStatuses[(int)CharacterAfflictions.STATUSTYPE.Poison] = 0f;
                 }
 
                 if (__instance.afflictionList != null)
@@ -98,7 +98,7 @@ namespace PeakClassMod.Patches
                 {
                     // Plague clears only this status slot, and its afflictions list is left
                     // untouched.
-                    __instance.currentStatuses[3] = 0f;
+                    __instance.currentStatuses[(int)CharacterAfflictions.STATUSTYPE.Poison] = 0f;
                 }
             }
         }
@@ -130,11 +130,11 @@ namespace PeakClassMod.Patches
                 }
                 else if (ClassCheckUtil.IsScout(ch))
                 {
-                    amount = amount * 0.5f; // Scout takes half the weight
+                    amount = amount * ClassBalance.SCOUT_WEIGHT_MULT; // Scout takes half the weight
                 }
                 else if (ClassCheckUtil.IsGeneral(ch))
                 {
-                    amount = amount * 2f; // General takes double weight
+                    amount = amount * ClassBalance.GENERAL_WEIGHT_MULT; // General takes double weight
                 }
                 else if (ClassCheckUtil.IsPlague(ch))
                 {

@@ -202,7 +202,7 @@ namespace PeakClassMod.Patches
             // status, so twenty shots add 1.0 if nothing lowers it in between. The status bar
             // refresh afterwards is wrapped so a missing or failing GUI does not stop the caller.
             if (ch?.refs?.afflictions == null) return;
-            PeakClassMod.Utils.AfflictionHelper.AddStatus(ch, CharacterAfflictions.STATUSTYPE.Curse, 0.05f, false, true, true, true, false);
+            PeakClassMod.Utils.AfflictionHelper.AddStatus(ch, CharacterAfflictions.STATUSTYPE.Curse, ClassBalance.GOBELIN_CURSE_PER_SHOT, false, true, true, true, false);
 
             // Refresh visual status bar
             try { GUIManager.instance?.bar?.ChangeBar(); } catch { }

@@ -323,7 +323,7 @@ namespace PeakClassMod.Patches
                 if (interactor == null || !interactor.IsLocal || !ClassCheckUtil.IsPlague(interactor))
                     return true;
 
-                AfflictionHelper.AddStatus(interactor, CharacterAfflictions.STATUSTYPE.Injury, 0.4f, false, true, true, true, false);
+                AfflictionHelper.AddStatus(interactor, CharacterAfflictions.STATUSTYPE.Injury, ClassBalance.PLAGUE_CUREALL_DAMAGE, false, true, true, true, false);
                 return false;
             }
         }
@@ -354,8 +354,8 @@ namespace PeakClassMod.Patches
                 // afflictions cleared. A Plague player who eats their own tick gets nothing extra.
                 if (item.TryGetFeeder(out Character feeder) && feeder != null && feeder != holder && ClassCheckUtil.IsPlague(feeder))
                 {
-                    holder.refs.afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Injury, 1f, false, false);
-                    holder.refs.afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Poison, 1f, false, false);
+                    holder.refs.afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Injury, ClassBalance.PLAGUE_ALLY_TICK_HEAL, false, false);
+                    holder.refs.afflictions.SubtractStatus(CharacterAfflictions.STATUSTYPE.Poison, ClassBalance.PLAGUE_ALLY_TICK_HEAL, false, false);
                     holder.refs.afflictions.ClearPoisonAfflictions(); 
 
                     PeakClassModPlugin.Log?.LogInfo($"[Plague] Tique donnée par {feeder.gameObject.name} -> soin Medkit sur {holder.gameObject.name}");

@@ -118,12 +118,12 @@ namespace PeakClassMod.Patches
             if (ClassManager.IsScoutActive() || ClassCheckUtil.IsScout(__instance))
             {
                 // Scout consumes only 80% of base stamina.
-                stamina *= 0.8f;
+                stamina *= ClassBalance.SCOUT_STAMINA_MULT;
             }
             else if (RogueJumpHelper.IsRogue(__instance))
             {
                 // Rogue pays more stamina; pending air jumps are handled here.
-                stamina *= 1.7f;
+                stamina *= ClassBalance.ROGUE_STAMINA_MULT;
 
                 // Bonus-stamina spends never take this path. When ConsumePendingAirJump returns
                 // true, the prefix pays the already scaled cost itself and skips the original
@@ -411,8 +411,8 @@ namespace PeakClassMod.Patches
                 // test is not limited to the local character.
                 if (cookedAmount >= 1) // If this food is cooked (including overcooked and ultra-overcooked)
                 {
-                    consumerChar.AddExtraStamina(0.25f);
-                    consumerChar.AddStamina(0.25f);
+                    consumerChar.AddExtraStamina(ClassBalance.COOK_STAMINA_BONUS);
+                    consumerChar.AddStamina(ClassBalance.COOK_STAMINA_BONUS);
                     PeakClassModPlugin.Log?.LogInfo($"[Cook] {consumerChar.gameObject.name} consumed cooked food! +25% Stamina bonus granted.");
                 }
             }
@@ -467,7 +467,7 @@ namespace PeakClassMod.Patches
                         __instance.SubtractStatus(CharacterAfflictions.STATUSTYPE.Injury, amount);
                         if (PlaguePatches.IsBugfixPoisonTick)
                         {
-                            character.AddExtraStamina(0.05f);
+                            character.AddExtraStamina(ClassBalance.PLAGUE_TICK_EXTRA_STAMINA);
                         }
                     }
                     amount = 0f;
@@ -493,17 +493,17 @@ namespace PeakClassMod.Patches
                 // applies: 0.02 hunger becomes 0.04 for the General or 0.034 for the Scout. The
                 // Wolf is scaled only when DaySegmentUtils reports that it is not day.
                 if (ClassCheckUtil.IsAstronaut(character))
-                    amount *= 1.3f;
+                    amount *= ClassBalance.ASTRONAUT_HUNGER_MULT;
                 else if (ClassCheckUtil.IsScout(character))
-                    amount *= 1.7f;
+                    amount *= ClassBalance.SCOUT_HUNGER_MULT;
                 else if (ClassCheckUtil.IsWolf(character) && !DaySegmentUtils.IsDay())
-                    amount *= 1.3f;
+                    amount *= ClassBalance.WOLF_HUNGER_MULT;
                 else if (ClassCheckUtil.IsTechPriest(character))
-                    amount *= 1.5f;
+                    amount *= ClassBalance.TECH_PRIEST_HUNGER_MULT;
                 else if (ClassCheckUtil.IsGeneral(character))
-                    amount *= 2.0f;
+                    amount *= ClassBalance.GENERAL_HUNGER_MULT;
                 else if (ClassCheckUtil.IsCook(character))
-                    amount *= 1.3f;
+                    amount *= ClassBalance.COOK_HUNGER_MULT;
             }
 
             // Jester takes 20% more from these afflictions.
@@ -523,7 +523,7 @@ namespace PeakClassMod.Patches
                         case CharacterAfflictions.STATUSTYPE.Spores:
                             if (amount > 0f)
                             {
-                                amount *= 1.2f;
+                                amount *= ClassBalance.JESTER_DAMAGE_TAKEN_MULT;
                             }
                             break;
                     }
@@ -538,9 +538,9 @@ namespace PeakClassMod.Patches
                 // at 0.35. With 0.3 curse the computed reduction is 0.05, not negative, so the
                 // call is skipped and reports false.
                 float currentCurse = __instance.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Curse);
-                if (currentCurse + amount < 0.35f)
+                if (currentCurse + amount < ClassBalance.GENERAL_CURSE_MIN)
                 {
-                    float clampedReduction = 0.35f - currentCurse;
+                    float clampedReduction = ClassBalance.GENERAL_CURSE_MIN - currentCurse;
                     if (clampedReduction >= 0f)
                     {
                         __result = false;
@@ -614,17 +614,17 @@ namespace PeakClassMod.Patches
             if (isLocal && statusType == CharacterAfflictions.STATUSTYPE.Hunger && amount > 0f)
             {
                 if (ClassCheckUtil.IsAstronaut(character))
-                    amount *= 1.3f;
+                    amount *= ClassBalance.ASTRONAUT_HUNGER_MULT;
                 else if (ClassCheckUtil.IsScout(character))
-                    amount *= 1.7f;
+                    amount *= ClassBalance.SCOUT_HUNGER_MULT;
                 else if (ClassCheckUtil.IsWolf(character) && !DaySegmentUtils.IsDay())
-                    amount *= 1.3f;
+                    amount *= ClassBalance.WOLF_HUNGER_MULT;
                 else if (ClassCheckUtil.IsTechPriest(character))
-                    amount *= 1.5f;
+                    amount *= ClassBalance.TECH_PRIEST_HUNGER_MULT;
                 else if (ClassCheckUtil.IsGeneral(character))
-                    amount *= 2.0f;
+                    amount *= ClassBalance.GENERAL_HUNGER_MULT;
                 else if (ClassCheckUtil.IsCook(character))
-                    amount *= 1.3f;
+                    amount *= ClassBalance.COOK_HUNGER_MULT;
             }
 
             // Jester takes 20% more from these afflictions.
@@ -642,7 +642,7 @@ namespace PeakClassMod.Patches
                         case CharacterAfflictions.STATUSTYPE.Spores:
                             if (amount > 0f)
                             {
-                                amount *= 1.2f;
+                                amount *= ClassBalance.JESTER_DAMAGE_TAKEN_MULT;
                             }
                             break;
                     }

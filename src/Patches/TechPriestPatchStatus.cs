@@ -163,14 +163,14 @@ namespace PeakClassMod.Patches
                 // as 0.35, while 0.5 stays 0.5.
                 if (__instance.character.IsLocal && ClassManager.IsGeneralActive() && ClassCheckUtil.IsGeneral(__instance.character))
                 {
-                    if (__result < 0.35f)
-                        __result = 0.35f;
+                    if (__result < ClassBalance.GENERAL_CURSE_MIN)
+                        __result = ClassBalance.GENERAL_CURSE_MIN;
                 }
                 else if (__instance.character.IsLocal && ClassManager.IsMedicActive() && ClassCheckUtil.IsMedic(__instance.character))
                 {
                     // The Medic floor works the same way with 0.15, for example 0.05 becomes 0.15.
-                    if (__result < 0.15f)
-                        __result = 0.15f;
+                    if (__result < ClassBalance.MEDIC_CURSE)
+                        __result = ClassBalance.MEDIC_CURSE;
                 }
             }
 
@@ -233,9 +233,9 @@ namespace PeakClassMod.Patches
                 int curseIndex = (int)CharacterAfflictions.STATUSTYPE.Curse;
                 // Slot 5 (Curse) gets the same 0.15 floor for the local Medic as GetCurrentStatus
                 // reports, for example 0.1 becomes 0.15.
-                if (__instance.currentStatuses[curseIndex] < 0.15f)
+                if (__instance.currentStatuses[curseIndex] < ClassBalance.MEDIC_CURSE)
                 {
-                    __instance.currentStatuses[curseIndex] = 0.15f;
+                    __instance.currentStatuses[curseIndex] = ClassBalance.MEDIC_CURSE;
                 }
             }
             // The General floor is checked after the Medic floor. If both applied, the higher 0.35
@@ -243,9 +243,9 @@ namespace PeakClassMod.Patches
             if (character.IsLocal && ClassManager.IsGeneralActive() && ClassCheckUtil.IsGeneral(character))
             {
                 int curseIndex = (int)CharacterAfflictions.STATUSTYPE.Curse;
-                if (__instance.currentStatuses[curseIndex] < 0.35f)
+                if (__instance.currentStatuses[curseIndex] < ClassBalance.GENERAL_CURSE_MIN)
                 {
-                    __instance.currentStatuses[curseIndex] = 0.35f;
+                    __instance.currentStatuses[curseIndex] = ClassBalance.GENERAL_CURSE_MIN;
                 }
             }
         }

@@ -54,7 +54,7 @@ namespace PeakClassMod.Utils
         {
             if (string.IsNullOrEmpty(name)) return null;
             // Rebuilds on first use and whenever 300 seconds have passed since the last refresh.
-            if (_byName == null || Time.time - _lastRefreshTime > 300f)
+            if (_byName == null || Time.time - _lastRefreshTime > ClassBalance.ITEM_CACHE_DURATION)
                 Refresh();
 
             if (_byName.TryGetValue(name, out var result))
