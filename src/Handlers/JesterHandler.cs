@@ -381,7 +381,7 @@ public class JesterHandler : MonoBehaviour
                         // empty at completion; otherwise null is passed instead of a slot number.
                         bool slotInRange = _character.player.itemSlots != null && targetSlot < _character.player.itemSlots.Length;
                         ItemSlot targetSlotInstance = slotInRange ? _character.player.GetItemSlot(targetSlot) : null;
-                        byte? verifiedSlot = (slotInRange && targetSlotInstance != null && targetSlotInstance.IsEmpty()) ? (byte?)targetSlot : null;
+                        byte? verifiedSlot = (slotInRange && targetSlotInstance != null && targetSlotInstance.IsEmpty()) ? targetSlot : null;
 
                         ClassModNetwork.GiveItemNetworkSafe(_character, wonItemId, verifiedSlot);
                         if (_character.refs?.customization != null)

@@ -358,7 +358,7 @@ namespace PeakClassMod.Handlers
                 _viewportRect.sizeDelta = new Vector2(620f, CARD_HEIGHT + 10f); // 140px height
 
                 // Keeps the ribbon clipped to the viewport
-                RectMask2D viewportMask = viewportGO.AddComponent<RectMask2D>();
+                viewportGO.AddComponent<RectMask2D>();
 
                 // 5. Scrolling Ribbon Panel
                 GameObject ribbonGO = new GameObject("Ribbon");

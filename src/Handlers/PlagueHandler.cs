@@ -341,7 +341,7 @@ namespace PeakClassMod.Handlers
                         PeakClassMod.Utils.PeakUiStyle.PanelNavyBg.g,
                         PeakClassMod.Utils.PeakUiStyle.PanelNavyBg.b,
                         0.85f),
-                    new Color?(PeakClassMod.Utils.PeakUiStyle.PureWhite));
+                    PeakClassMod.Utils.PeakUiStyle.PureWhite);
 
                 _uiContainer = panelImg.gameObject;
                 var rt = _uiContainer.GetComponent<RectTransform>();

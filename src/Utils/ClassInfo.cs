@@ -111,18 +111,17 @@ public static class ClassInfoCatalog
             {
                 return null;
             }
-            string[] hatKeywords = info.HatKeywords;
             // The outer loop runs over keywords and the inner loop over hats, so keyword priority
             // beats hat order. For General, a hat whose name contains "Hat_Bandana" is chosen
             // before any "Captain" hat, even if the Captain hat comes earlier in the list.
-            foreach (string keyword in hatKeywords)
+            foreach (string keyword in info.HatKeywords)
             {
                 foreach (CustomizationOption hat in instance.hats)
                 {
                     // Matching is a case-insensitive substring test on the option name. Blank
                     // options and options without a texture are skipped, so the returned value is
                     // never null.
-                    if (!(hat == null) && !hat.isBlank && !(hat.texture == null) && hat.name.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (hat != null && !hat.isBlank && hat.texture != null && hat.name.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         _hatTextureCache[info.Id] = hat.texture;
                         return hat.texture;

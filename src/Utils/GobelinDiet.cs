@@ -91,8 +91,7 @@ public static class GobelinDiet
         }
         // Component checks run only after no keyword has matched, so they catch healing items
         // whose names give no hint.
-        Action_ModifyStatus[] modifiers = item.GetComponents<Action_ModifyStatus>();
-        foreach (Action_ModifyStatus modifyStatus in modifiers)
+        foreach (Action_ModifyStatus modifyStatus in item.GetComponents<Action_ModifyStatus>())
         {
             if (modifyStatus.statusType == CharacterAfflictions.STATUSTYPE.Injury || modifyStatus.statusType == CharacterAfflictions.STATUSTYPE.Poison)
             {
@@ -145,8 +144,7 @@ public static class GobelinDiet
                 return true;
             }
         }
-        Action_ModifyStatus[] modifiers = item.GetComponents<Action_ModifyStatus>();
-        foreach (Action_ModifyStatus modifyStatus in modifiers)
+        foreach (Action_ModifyStatus modifyStatus in item.GetComponents<Action_ModifyStatus>())
         {
             if (modifyStatus.statusType == CharacterAfflictions.STATUSTYPE.Hunger)
             {
