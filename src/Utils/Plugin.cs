@@ -23,6 +23,9 @@ using Zorro.Core;
 using System.Linq;
 using Photon.Realtime;
 using UnityEngine.Networking;
+using Animator = UnityEngine.Animator;
+using Debug = UnityEngine.Debug;
+using Input = UnityEngine.Input;
 
 
 namespace PeakClassMod.Utils
