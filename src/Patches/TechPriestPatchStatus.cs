@@ -146,7 +146,7 @@ namespace PeakClassMod.Patches
     /// computed.
     /// </summary>
     [HarmonyPatch(typeof(CharacterAfflictions))]
-    public static class UpdateStatus_TechPriest_Patch
+    public static class ClassStatusOverride_Patch
     {
         [HarmonyPatch("GetCurrentStatus")]
         [HarmonyPostfix]
